@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using Shared;
+using Desktop.Classes;
+
+namespace EasyReportWindowsService.Classes
+{
+    class SettingsReader
+    {
+        /// <summary>
+        /// The service's working directory is resolved first, with a default used when it is empty.
+        /// Otherwise settings would load from the wrong place.
+        /// </summary>
+        public void LoadSettings()
+        {
+            Syrevex.GetWorkingDirectoryForService();
+            if (Syrevex.workDirEmpty()) Syrevex.GetWorkingDirectory(true);                
+
+            try
+            {
+               Syrevex.LoadSettings();
+            }
+            catch
+            {
+                // If the settings fail to load, the previous CurrentSettings are kept and nothing
+                // is logged.
+                return;
+            }
+            Logger.WriteLine("Load settings.");
+            foreach (var i in Syrevex.CurrentSettings.ftpInfos)
+            {
+                if (i.Type != AutoImportOptions.None)
+                {
+                    Logger.WriteLine("Type: " + i.Type);
+                    Logger.WriteLine("Host: " + i.Host);
+                    Logger.WriteLine("Directory: " + i.Directory);
+                }
+            }
+            // Integer division: an interval under 60 seconds is logged as 0 minutes.
+            Logger.WriteLine("FTP interval: " + (Syrevex.CurrentSettings.ftpInterval / 60) + " minute(s).");
+        }
+    }
+}

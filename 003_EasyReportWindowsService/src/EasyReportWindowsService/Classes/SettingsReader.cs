@@ -1,0 +1,45 @@
+using System;
+using Desktop.Classes;
+
+namespace EasyReportWindowsService.Classes
+{
+    class SettingsReader
+    {
+        /// <summary>
+        /// Resolves the working directory, then loads settings. If the load fails it returns
+        /// silently, and no log entry is written for the failure.
+        /// </summary>
+        public void LoadSettings()
+        {
+            Syrevex.GetWorkingDirectoryForService();
+
+            if (Syrevex.workDirEmpty())
+            {
+                Syrevex.GetWorkingDirectory(true);
+            }
+
+            try
+            {
+                Syrevex.LoadSettings();
+            }
+            catch (Exception)
+            {
+                return;
+            }
+
+            Logger.WriteLine("Load settings.");
+            foreach (var ftpInfo in Syrevex.CurrentSettings.ftpInfos)
+            {
+                if (ftpInfo.Type != AutoImportOptions.Disabled)
+                {
+                    Logger.WriteLine("Type: " + ftpInfo.Type);
+                    Logger.WriteLine("Host: " + ftpInfo.Host);
+                    Logger.WriteLine("Directory: " + ftpInfo.Directory);
+                }
+            }
+            // ftpInterval is in seconds and is shown as whole minutes by integer division. For
+            // example, 90 is shown as 1.
+            Logger.WriteLine("FTP interval: " + Syrevex.CurrentSettings.ftpInterval/60 + " minute(s).");
+        }
+    }
+}
