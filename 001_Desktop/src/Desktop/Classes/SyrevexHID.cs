@@ -10,7 +10,7 @@ namespace Desktop.Classes
     using System.Net;
     using System.IO;
 
-    public class SyrevexHID
+    public partial class Syrevex
     {
         private const int SYREVEX_VID = 0x04d8;
         private const int SYREVEX_PID = 0xf9c6;
@@ -165,7 +165,7 @@ namespace Desktop.Classes
 
         static int DeviceType = 0;
 
-        static List<Sensor> sensorsList = new List<Sensor>();
+        public static List<Sensor> sensorsList = new List<Sensor>();
         public static List<Sensor> onlineSensors = new List<Sensor>();
         public static List<Record> onlineRecords = new List<Record>();
 
@@ -1611,7 +1611,7 @@ namespace Desktop.Classes
             return bNew;
         }
 
-        private static void LoadSensors(Group g)
+        public static void LoadSensors(Group g)
         {
             if (g == null) {
                 return;
