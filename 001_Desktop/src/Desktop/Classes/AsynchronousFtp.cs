@@ -9,12 +9,14 @@ namespace Desktop.Classes
     /// </summary>
     public static class AsynchronousFtp
     {
-        private static FtpWebRequest Request(string user, string pass, string uri, string method)
+        internal static FtpWebRequest Request(string user, string pass, string uri, string method, bool passive = true)
         {
             FtpWebRequest request = (FtpWebRequest)WebRequest.Create(uri);
             request.Method = method;
             request.Credentials = new NetworkCredential(user, pass);
             request.UseBinary = true;
+            request.UsePassive = passive;
+            request.KeepAlive = false;
             return request;
         }
 

@@ -1,7 +1,8 @@
 namespace Desktop.Classes
 {
     /// <summary>
-    /// The underlying values follow declaration order, starting at 0 for Disabled.
+    /// The underlying values follow declaration order, starting at 0 for Disabled. The names after
+    /// AdminSettings are the other names the services use for the same values.
     /// </summary>
     public enum AutoImportOptions
     {
@@ -10,6 +11,19 @@ namespace Desktop.Classes
         Local,
         NetWork,
         SensWeb,
-        FtpAndLocal
+        FtpAndLocal,
+        /// <summary>
+        /// An FTP source whose directory may carry AdminSettings.dat.
+        /// </summary>
+        AdminSettings,
+        None = Disabled,
+        MigratedImport = Ftp,
+        Folder = Local,
+        LocalResource = Local,
+        Directory = NetWork,
+        LocalResource2 = NetWork,
+        Sense2 = SensWeb,
+        SensWebImport = SensWeb,
+        FTP = AdminSettings
     }
 }

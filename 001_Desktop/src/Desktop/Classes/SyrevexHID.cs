@@ -1623,6 +1623,7 @@ namespace Desktop.Classes
                 }
                 sensorsList.Add(s);
             }
+            cashRegistersList.AddRange(g.m_CashRegisters);
             foreach (Group tmpgrp in g.m_Groups) {
                 // This checks and assigns the parent group id, not the child's, and only when the
                 // group has children.
