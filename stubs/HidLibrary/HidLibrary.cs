@@ -83,8 +83,10 @@ namespace HidLibrary
         {
             work.Add(() =>
             {
-                // A collector that is gone or has no reply left stays silent.
+                // A read on a collector that is gone fails; one with no reply left stays silent.
                 Unplug();
+                if (!IsConnected)
+                    callback(new HidDeviceData(new byte[65], HidDeviceData.ReadStatus.NotConnected));
                 if (!IsConnected || replies.Count == 0)
                     return;
                 byte[] report = new byte[65];

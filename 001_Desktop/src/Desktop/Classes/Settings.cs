@@ -62,8 +62,8 @@ namespace Desktop.Classes
         [XmlElement("ftpUser")]
         public string ftpUser;
         /// <summary>
-        /// Both loaders pass the host, directory, user and password through Crypto.Encrypt before
-        /// storing them. Save writes these fields exactly as they are held.
+        /// LoadXML takes the host, directory, user and password as the file holds them, so the FTP
+        /// upload can use them. Save writes these fields exactly as they are held.
         /// </summary>
         [XmlElement("ftpPass")]
         public string ftpPass;
@@ -297,11 +297,11 @@ namespace Desktop.Classes
                 tmp_MarkSensorsRed = true;
                 m_MarkSensorsRed = true;
 
-                ftpHost = Crypto.Encrypt(tmp.ftpHost);
-                ftpDir = Crypto.Encrypt(tmp.ftpDir);
+                ftpHost = tmp.ftpHost;
+                ftpDir = tmp.ftpDir;
                 ftpInterval = tmp.ftpInterval;
-                ftpUser = Crypto.Encrypt(tmp.ftpUser);
-                ftpPass = Crypto.Encrypt(tmp.ftpPass);
+                ftpUser = tmp.ftpUser;
+                ftpPass = tmp.ftpPass;
                 collectionInterval = tmp.collectionInterval;
                 lockPass = Crypto.Encrypt(tmp.lockPass); clientID = tmp.clientID; m_PasswordProtection = tmp.m_PasswordProtection; m_ShowSensorsData = tmp.m_ShowSensorsData;
                 sensorQueryInterval = tmp.sensorQueryInterval; alarmThreshold = tmp.alarmThreshold; showBatteryIcon = tmp.showBatteryIcon;
