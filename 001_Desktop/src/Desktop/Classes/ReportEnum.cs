@@ -62,7 +62,12 @@ namespace Desktop.Classes
         LastQuarter,
         HalfYear,
         LastYear,
-        NonSet
+        NonSet,
+        /// <summary>
+        /// A period with no fixed bounds, which no auto export takes.
+        /// </summary>
+        AllTime,
+        RealTime = AllTime
     }
 
     /// <summary>
