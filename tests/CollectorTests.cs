@@ -21,11 +21,7 @@ public class CollectorTests
 
     public CollectorTests()
     {
-        Settings.fromService = false;
-        work = Syrevex.GetWorkingDirectoryForService();
-        Directory.Delete(work, true);
-        Directory.CreateDirectory(work);
-        Syrevex.sensorsList.Clear();
+        work = TestUtil.FreshWorkDir();
         Syrevex.Initialize(Syrevex.ApplicationType.EasyReport);
         Syrevex.Initialize(null, null, l => serials = l.ToArray(), null, null, line => { lock (log) log.Add(line); }, null);
         Syrevex.LoadSettings();
@@ -150,9 +146,9 @@ public class CollectorTests
     public void TcpIpCollectorSettingsFollowTheDeviceType()
     {
         byte[] tcp = new byte[63];
-        // Remote server 192.168.1.20:8080 and upload interval 15, as the collector sends them.
+        // Remote server 127.0.0.9:8080 and upload interval 15, as the collector sends them.
         tcp[0] = 1;
-        tcp[1] = 20; tcp[2] = 1; tcp[3] = 168; tcp[4] = 192;
+        tcp[1] = 9; tcp[2] = 0; tcp[3] = 0; tcp[4] = 127;
         tcp[5] = 0x90; tcp[6] = 0x1F;
         tcp[23] = 15;
         Plug(Reply(14, 0xAA), Reply(15, tcp));
@@ -160,7 +156,7 @@ public class CollectorTests
         WaitForLog("Collector removed.");
         Assert.Equal(Syrevex.DevType.TCPIP, Syrevex.GetDeviceType());
         Assert.StartsWith("00 0F FF", Sent()[1]);
-        Assert.Equal("192.168.1.20", Syrevex._TCPIPRemoteServerIP.ToString());
+        Assert.Equal("127.0.0.9", Syrevex._TCPIPRemoteServerIP.ToString());
         Assert.Equal(8080u, Syrevex._TCPIPRemoteServerPort);
         Assert.Equal(15u, Syrevex._TCPIPUploadInterval);
         Assert.True(Syrevex._TCPIPAutoGetSettings);

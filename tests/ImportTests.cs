@@ -4,42 +4,16 @@ using System.Linq;
 using Desktop.Classes;
 using Shared;
 using Xunit;
-using Record = Desktop.Classes.Record;
 
 /// <summary>
 /// The imports as the services call them: Syrevex on the working directory of the config file.
 /// </summary>
 public class ImportTests
 {
-    private readonly string work;
-
     public ImportTests()
     {
-        Settings.fromService = false;
-        work = Syrevex.GetWorkingDirectoryForService();
-        Directory.Delete(work, true);
-        Directory.CreateDirectory(work);
-        Syrevex.sensorsList.Clear();
-        Syrevex.cashRegistersList.Clear();
+        TestUtil.FreshWorkDir();
         Syrevex.LoadSettings();
-        Sensor.StartOfDay = 0;
-    }
-
-    /// <summary>
-    /// A collector archive with one counter file holding one day.
-    /// </summary>
-    public static void Archive(string path, int serial, DateTime day, int visits)
-    {
-        string dir = TestUtil.NewDir();
-        string keep = Sensor.workingDir;
-        Sensor.workingDir = dir;
-        Sensor s = new Sensor(serial.ToString(), "", "", null);
-        s.AddRec(new Record(TestUtil.Packet(serial, day, TestUtil.Hours(10, visits)), 24));
-        s.Save();
-        Sensor.workingDir = keep;
-        FileArchive a = new FileArchive(path);
-        a.Files.Add(new FileObject(Path.Combine(dir, serial + ".sdb")));
-        a.Save(true);
     }
 
     private static int Visits(int serial)
@@ -61,17 +35,20 @@ public class ImportTests
     public void FolderImportMergesEachArchiveIntoItsSensor()
     {
         string share = TestUtil.NewDir();
-        Archive(Path.Combine(share, "shop1.syrevex"), 1111111, new DateTime(2026, 12, 1), 5);
-        Archive(Path.Combine(share, "shop2.syrevex"), 2222222, new DateTime(2026, 12, 2), 9);
+        TestUtil.Archive(Path.Combine(share, "shop1.syrevex"), 1111111, new DateTime(2026, 12, 1), 5);
+        TestUtil.Archive(Path.Combine(share, "shop2.syrevex"), 2222222, new DateTime(2026, 12, 2), 9);
         AdminSettings(Path.Combine(share, "AdminSettings.dat"), 300);
+        File.WriteAllText(Path.Combine(share, "broken.syrevex"), "not an archive");
 
-        Syrevex.LocalResourceImport(share, null);
+        // A broken archive is reported after the others are imported.
+        Assert.ThrowsAny<InvalidDataException>(() => Syrevex.LocalResourceImport(share, null));
         Assert.Equal(5, Visits(1111111));
         Assert.Equal(9, Visits(2222222));
         Assert.Equal(new[] { "1111111", "2222222" }, Syrevex.CurrentSettings.m_Groups[0].m_Sensors.Select(s => s.m_Serial).OrderBy(s => s));
         Assert.Equal(1u, Syrevex.sensorsList[0].m_Records);
         // Admin settings are taken only for a logged-in user.
         Assert.Equal(600, Syrevex.CurrentSettings.ftpInterval);
+        File.Delete(Path.Combine(share, "broken.syrevex"));
         Syrevex.LocalResourceImport(share, new User { m_Login = "admin" });
         Assert.Equal(300, Syrevex.CurrentSettings.ftpInterval);
     }
@@ -81,8 +58,8 @@ public class ImportTests
     {
         string root = TestUtil.NewDir();
         Directory.CreateDirectory(Path.Combine(root, "in"));
-        Archive(Path.Combine(root, "in", "shop1.syrevex"), 1111111, new DateTime(2026, 12, 1), 5);
-        Archive(Path.Combine(root, "in", "shop2.syrevex"), 2222222, new DateTime(2026, 12, 2), 9);
+        TestUtil.Archive(Path.Combine(root, "in", "shop1.syrevex"), 1111111, new DateTime(2026, 12, 1), 5);
+        TestUtil.Archive(Path.Combine(root, "in", "shop2.syrevex"), 2222222, new DateTime(2026, 12, 2), 9);
         using (TestServer ftp = TestServer.Ftp(root, "user", "secret"))
         {
             Syrevex.FtpImport(ftp.Host, "user", "secret", "in", true);
@@ -97,7 +74,7 @@ public class ImportTests
         string root = TestUtil.NewDir();
         Directory.CreateDirectory(Path.Combine(root, "in"));
         Directory.CreateDirectory(Path.Combine(root, "empty"));
-        Archive(Path.Combine(root, "in", "shop1.syrevex"), 1111111, new DateTime(2026, 12, 1), 5);
+        TestUtil.Archive(Path.Combine(root, "in", "shop1.syrevex"), 1111111, new DateTime(2026, 12, 1), 5);
         AdminSettings(Path.Combine(root, "in", "AdminSettings.dat"), 120);
         using (TestServer ftp = TestServer.Ftp(root, "user", "secret"))
         {
@@ -118,7 +95,7 @@ public class ImportTests
     {
         string root = TestUtil.NewDir();
         Directory.CreateDirectory(Path.Combine(root, "data"));
-        Archive(Path.Combine(root, "data", "shop.syrevex"), 3333333, new DateTime(2026, 12, 3), 4);
+        TestUtil.Archive(Path.Combine(root, "data", "shop.syrevex"), 3333333, new DateTime(2026, 12, 3), 4);
         using (TestServer http = TestServer.Http(root))
         {
             Syrevex.SensWebImport(new FtpInfo { Type = AutoImportOptions.SensWeb, Host = http.Host, Directory = "data", Login = "shop", Password = "pw" });
@@ -130,10 +107,10 @@ public class ImportTests
     public void WrongFtpPasswordFailsAndKeepsLocalData()
     {
         string share = TestUtil.NewDir();
-        Archive(Path.Combine(share, "shop1.syrevex"), 1111111, new DateTime(2026, 12, 1), 5);
+        TestUtil.Archive(Path.Combine(share, "shop1.syrevex"), 1111111, new DateTime(2026, 12, 1), 5);
         Syrevex.LocalResourceImport(share, null);
         string root = TestUtil.NewDir();
-        Archive(Path.Combine(root, "shop1.syrevex"), 1111111, new DateTime(2026, 12, 2), 7);
+        TestUtil.Archive(Path.Combine(root, "shop1.syrevex"), 1111111, new DateTime(2026, 12, 2), 7);
         using (TestServer ftp = TestServer.Ftp(root, "user", "secret"))
         {
             Assert.ThrowsAny<System.Net.WebException>(() => Syrevex.FtpImport(ftp.Host, "user", "wrong", "", true));

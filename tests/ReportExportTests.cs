@@ -16,13 +16,9 @@ public class ReportExportTests
 
     public ReportExportTests()
     {
-        Settings.fromService = false;
-        string work = Syrevex.GetWorkingDirectoryForService();
-        Directory.Delete(work, true);
-        Directory.CreateDirectory(work);
+        TestUtil.FreshWorkDir();
         Syrevex.LoadSettings();
         Syrevex.CurrentSettings.autoExportPath = exportDir;
-        Sensor.StartOfDay = 0;
         Sensor.AccumulateValues = false;
         DateTime today = DateTime.Today;
         lastMonday = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 7);

@@ -24,11 +24,7 @@ public class ServiceTests
 
     public ServiceTests()
     {
-        Settings.fromService = false;
-        work = Syrevex.GetWorkingDirectoryForService();
-        Directory.Delete(work, true);
-        Directory.CreateDirectory(work);
-        Sensor.StartOfDay = 0;
+        work = TestUtil.FreshWorkDir();
         settings = new Settings(Path.Combine(work, "settings.xml"));
         settings.m_Groups.Add(new Group(0, "Мои устройства", "") { m_IdName = Syrevex.MyDevicesId });
     }
@@ -58,7 +54,7 @@ public class ServiceTests
     private void ImportsFolderSourceOnFirstTick(Func<object> create, Action<object> stop, Func<object, AutoResetEvent> done)
     {
         string share = TestUtil.NewDir();
-        ImportTests.Archive(Path.Combine(share, "shop1.syrevex"), 1111111, new DateTime(2026, 12, 1), 5);
+        TestUtil.Archive(Path.Combine(share, "shop1.syrevex"), 1111111, new DateTime(2026, 12, 1), 5);
         settings.ftpInfos.Add(new FtpInfo { Type = AutoImportOptions.Folder, Directory = share });
         settings.ftpInterval = 600;
         Save();

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using Desktop.Classes;
 using Xunit;
+using Record = Desktop.Classes.Record;
 
 // The code under test keeps its state in static fields (working directory, collector, settings).
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -12,6 +14,39 @@ static class TestUtil
         string dir = Path.Combine(Path.GetTempPath(), "er-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
+    }
+
+    /// <summary>
+    /// Empties the working directory that the test config file gives Syrevex, with no devices
+    /// known and the settings writable as in the desktop program.
+    /// </summary>
+    public static string FreshWorkDir()
+    {
+        Settings.fromService = false;
+        Sensor.StartOfDay = 0;
+        string work = Syrevex.GetWorkingDirectoryForService();
+        Directory.Delete(work, true);
+        Directory.CreateDirectory(work);
+        Syrevex.sensorsList.Clear();
+        Syrevex.cashRegistersList.Clear();
+        return work;
+    }
+
+    /// <summary>
+    /// A collector archive (as ExportSettings writes it) with one counter file holding one day.
+    /// </summary>
+    public static void Archive(string path, int serial, DateTime day, int visits)
+    {
+        string dir = NewDir();
+        string keep = Sensor.workingDir;
+        Sensor.workingDir = dir;
+        Sensor s = new Sensor(serial.ToString(), "", "", null);
+        s.AddRec(new Record(Packet(serial, day, Hours(10, visits)), 24));
+        s.Save();
+        Sensor.workingDir = keep;
+        FileArchive a = new FileArchive(path);
+        a.Files.Add(new FileObject(Path.Combine(dir, serial + ".sdb")));
+        a.Save(true);
     }
 
     /// <summary>

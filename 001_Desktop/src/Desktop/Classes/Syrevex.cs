@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Runtime.ExceptionServices;
 using Shared;
 
 namespace Desktop.Classes
@@ -132,19 +134,14 @@ namespace Desktop.Classes
             if (File.Exists(admin) && UserLoggedIn(user)) {
                 ImportFile(tmp => File.Copy(admin, tmp, true), ApplyAdminSettings);
             }
-            foreach (string archive in Directory.GetFiles(dir, "*.syrevex")) {
-                ImportArchive(archive);
-            }
+            ImportEach(Directory.GetFiles(dir, "*.syrevex"), ImportArchive);
         }
 
         public static void FtpImport(string host, string login, string password, string dir, bool passive)
         {
             string folder = Url("ftp", host, dir);
-            foreach (string name in FtpList(folder, login, password, passive)) {
-                if (name.EndsWith(".syrevex", StringComparison.OrdinalIgnoreCase)) {
-                    ImportFile(tmp => FtpDownload(folder + name, login, password, passive, tmp), ImportArchive);
-                }
-            }
+            ImportEach(FtpList(folder, login, password, passive).Where(n => n.EndsWith(".syrevex", StringComparison.OrdinalIgnoreCase)),
+                name => ImportFile(tmp => FtpDownload(folder + name, login, password, passive, tmp), ImportArchive));
         }
 
         /// <summary>
@@ -219,6 +216,26 @@ namespace Desktop.Classes
             using (Stream src = response.GetResponseStream())
             using (FileStream dst = File.Create(dest)) {
                 src.CopyTo(dst);
+            }
+        }
+
+        /// <summary>
+        /// Imports each archive; one that fails does not stop the others, and the first failure
+        /// is thrown at the end for the caller to report.
+        /// </summary>
+        private static void ImportEach(IEnumerable<string> archives, Action<string> import)
+        {
+            ExceptionDispatchInfo failure = null;
+            foreach (string archive in archives) {
+                try {
+                    import(archive);
+                } catch (Exception ex) {
+                    Log("Import of '{0}' failed: {1}", archive, ex.Message);
+                    failure = failure ?? ExceptionDispatchInfo.Capture(ex);
+                }
+            }
+            if (failure != null) {
+                failure.Throw();
             }
         }
 
