@@ -50,7 +50,7 @@ namespace Desktop.Classes
     }
 
     /// <summary>
-    /// NonSet comes last, so a default of 0 means Today rather than unset.
+    /// NonSet comes after the fixed periods, so a default of 0 means Today rather than unset.
     /// </summary>
     public enum SimpleCustomPeriods
     {
