@@ -255,6 +255,9 @@ namespace Desktop.Classes
 
         private static void ApplyAdminSettings(string path)
         {
+            // LoadFTPSetting may replace an entry in place; a new list lets a caller that is going
+            // through the entries go on.
+            CurrentSettings.ftpInfos = new List<FtpInfo>(CurrentSettings.ftpInfos);
             if (!CurrentSettings.LoadFTPSetting(path)) {
                 Log("Admin settings were not applied.");
             }
