@@ -273,14 +273,7 @@ namespace Desktop.Classes
             try {
                 new FileArchive(archive).ExtractTo(dir);
                 foreach (string sdb in Directory.GetFiles(dir, "*.sdb")) {
-                    string serial = Path.GetFileNameWithoutExtension(sdb);
-                    Sensor s = FindBySerial(serial);
-                    if (s == null) {
-                        Group siblingGroup = CurrentSettings.m_Groups[0];
-                        s = new Sensor(serial, serial, "", siblingGroup);
-                        sensorsList.Add(s);
-                        siblingGroup.m_Sensors.Add(s);
-                    }
+                    Sensor s = FindOrAddSensor(Path.GetFileNameWithoutExtension(sdb));
                     s.Merge(sdb);
                     s.UpdateUserCounters(Path.Combine(Sensor.workingDir, s.SerialOriginal + s.SETTINGS_FILE_EXT));
                 }

@@ -643,23 +643,28 @@ namespace Desktop.Classes
             return true;
         }
 
-        private static bool UpdateSensor_Phase1(Record r, RecType type)
+        private static Sensor FindOrAddSensor(string serial)
         {
-            Sensor s = null;
             Group siblingGroup = null;
             // A new sensor goes into the first group. The group is null when no group exists, so
             // adding to it would throw; LoadSettings makes sure a group exists.
             if (CurrentSettings.m_Groups.Count > 0) {
                 siblingGroup = CurrentSettings.m_Groups[0];
             }
-            s = FindBySerial(r.Serial);
+            Sensor s = FindBySerial(serial);
 
             if (s == null) {
-                Console.WriteLine("Sensor {0} not found. Creating new.", r.Serial);
-                s = new Sensor(r.Serial, r.Serial, "", siblingGroup);
+                Console.WriteLine("Sensor {0} not found. Creating new.", serial);
+                s = new Sensor(serial, serial, "", siblingGroup);
                 sensorsList.Add(s);
                 siblingGroup.m_Sensors.Add(s);
             }
+            return s;
+        }
+
+        private static bool UpdateSensor_Phase1(Record r, RecType type)
+        {
+            Sensor s = FindOrAddSensor(r.Serial);
 
             if (type == RecType.Regular) {
                 s.AddRec(r);
