@@ -16,13 +16,6 @@ public class ImportTests
         Syrevex.LoadSettings();
     }
 
-    private static int Visits(int serial)
-    {
-        Sensor s = new Sensor(serial.ToString(), "", "", null);
-        s.LoadAll();
-        return s.m_RecList.Sum(r => r.m_Total);
-    }
-
     private static void AdminSettings(string path, int interval)
     {
         Settings admin = new Settings(Path.Combine(TestUtil.NewDir(), "admin.xml"));
@@ -42,8 +35,8 @@ public class ImportTests
 
         // A broken archive is reported after the others are imported.
         Assert.ThrowsAny<InvalidDataException>(() => Syrevex.LocalResourceImport(share, null));
-        Assert.Equal(5, Visits(1111111));
-        Assert.Equal(9, Visits(2222222));
+        Assert.Equal(5, TestUtil.Visits(1111111));
+        Assert.Equal(9, TestUtil.Visits(2222222));
         Assert.Equal(new[] { "1111111", "2222222" }, Syrevex.CurrentSettings.m_Groups[0].m_Sensors.Select(s => s.m_Serial).OrderBy(s => s));
         Assert.Equal(1u, Syrevex.sensorsList[0].m_Records);
         // Admin settings are taken only for a logged-in user.
@@ -64,8 +57,8 @@ public class ImportTests
         {
             Syrevex.FtpImport(ftp.Host, "user", "secret", "in", true);
         }
-        Assert.Equal(5, Visits(1111111));
-        Assert.Equal(9, Visits(2222222));
+        Assert.Equal(5, TestUtil.Visits(1111111));
+        Assert.Equal(9, TestUtil.Visits(2222222));
     }
 
     [Fact]
@@ -87,7 +80,7 @@ public class ImportTests
         }
         Assert.Equal("admin-host", Syrevex.CurrentSettings.ftpInfos.Single().Host);
         Assert.Equal(120, Syrevex.CurrentSettings.ftpInterval);
-        Assert.Equal(5, Visits(1111111));
+        Assert.Equal(5, TestUtil.Visits(1111111));
     }
 
     [Fact]
@@ -100,7 +93,7 @@ public class ImportTests
         {
             Syrevex.SensWebImport(new FtpInfo { Type = AutoImportOptions.SensWeb, Host = http.Host, Directory = "data", Login = "shop", Password = "pw" });
         }
-        Assert.Equal(4, Visits(3333333));
+        Assert.Equal(4, TestUtil.Visits(3333333));
     }
 
     [Fact]
@@ -115,6 +108,6 @@ public class ImportTests
         {
             Assert.ThrowsAny<System.Net.WebException>(() => Syrevex.FtpImport(ftp.Host, "user", "wrong", "", true));
         }
-        Assert.Equal(5, Visits(1111111));
+        Assert.Equal(5, TestUtil.Visits(1111111));
     }
 }

@@ -44,13 +44,6 @@ public class ServiceTests
         importer.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(importer, new object[] { null, null });
     }
 
-    private static int Visits(int serial)
-    {
-        Sensor s = new Sensor(serial.ToString(), "", "", null);
-        s.LoadAll();
-        return s.m_RecList.Count == 0 ? 0 : s.m_RecList[0].m_Total;
-    }
-
     private void ImportsFolderSourceOnFirstTick(Func<object> create, Action<object> stop, Func<object, AutoResetEvent> done)
     {
         string share = TestUtil.NewDir();
@@ -70,7 +63,7 @@ public class ServiceTests
         {
             stop(importer);
         }
-        Assert.Equal(5, Visits(1111111));
+        Assert.Equal(5, TestUtil.Visits(1111111));
         Assert.StartsWith("Last import: ", Syrevex.CurrentSettings.lastImportTime);
         string log = File.ReadAllText(Path.Combine(work, "service.log"));
         Assert.Contains("Type: " + AutoImportOptions.Folder, log);

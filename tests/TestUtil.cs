@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Desktop.Classes;
 using Xunit;
 using Record = Desktop.Classes.Record;
@@ -47,6 +48,16 @@ static class TestUtil
         FileArchive a = new FileArchive(path);
         a.Files.Add(new FileObject(Path.Combine(dir, serial + ".sdb")));
         a.Save(true);
+    }
+
+    /// <summary>
+    /// All visits stored in the working directory's file of that counter.
+    /// </summary>
+    public static int Visits(int serial)
+    {
+        Sensor s = new Sensor(serial.ToString(), "", "", null);
+        s.LoadAll();
+        return s.m_RecList.Sum(r => r.m_Total);
     }
 
     /// <summary>
