@@ -109,9 +109,10 @@ public class CollectorTests
     public void AllowedSerialsAreReadFromShortAndPagedLists()
     {
         byte[] shortList = { 2, 0x87, 0xD6, 0x12, 0x00, 0x01, 0x00, 0x00, 0x00 };
-        byte[] page = new byte[1 + 15 * 4];
-        for (int i = 0; i < 15; i++) page[1 + 4 * i] = (byte)(i + 1);
-        Plug(Reply(10, shortList), Reply(10, 20), Reply(21, page));
+        byte[] page1 = new byte[1 + 15 * 4], page2 = new byte[1 + 15 * 4];
+        for (int i = 0; i < 15; i++) page1[1 + 4 * i] = (byte)(i + 1);
+        for (int i = 0; i < 5; i++) page2[1 + 4 * i] = (byte)(i + 16);
+        Plug(Reply(10, shortList), Reply(10, 20), Reply(21, page1), Reply(21, page2));
 
         Syrevex.GetAllowedSerials();
         for (int i = 0; i < 100 && serials == null; i++) Thread.Sleep(50);
@@ -121,8 +122,11 @@ public class CollectorTests
         serials = null;
         Syrevex.GetAllowedSerials();
         WaitForLog("Collector removed.");
-        Assert.Equal(Enumerable.Range(1, 15).Select(i => (long)i), serials.Take(15));
-        Assert.StartsWith("00 15 01 FF", Sent().Last());
+        Assert.Equal(Enumerable.Range(1, 20).Select(i => (long)i), serials.Take(20));
+        Assert.Equal(0, serials[20]);
+        string[] sent = Sent();
+        Assert.StartsWith("00 15 01 FF", sent[sent.Length - 2]);
+        Assert.StartsWith("00 15 02 FF", sent.Last());
     }
 
     [Fact]

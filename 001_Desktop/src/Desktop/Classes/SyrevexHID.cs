@@ -476,10 +476,10 @@ namespace Desktop.Classes
             int i = 0;
 
             countSerials = (int)reply[b++];
-            // More than 10 serials do not fit in one reply, so they are read in pages of 15. pages
-            // = count / 15 rounds down: 40 serials give 2 pages, 30 serials.
+            // More than 10 serials do not fit in one reply, so they are read in pages of 15; the
+            // page count rounds up so a partial last page is read too.
             if (countSerials > _OldSerialsCountLimit) {
-                int imax = countSerials / _NewSerialsCountLimit;
+                int imax = (countSerials + _NewSerialsCountLimit - 1) / _NewSerialsCountLimit;
                 ReadSerialsPages(imax);
 
             } else {
@@ -1519,12 +1519,12 @@ namespace Desktop.Classes
             // echo and reply[2].
             int ptr = 2;
             int i = 0;
-            for (i = 0; i < MAX_SERIAL_NUMBERS_PAGE; i++) {
+            for (i = 0; i < MAX_SERIAL_NUMBERS_PAGE && currentSerialNumber < allowedSerialNumbers.Length; i++) {
                 byte sn0 = reply[++ptr];
                 int sn1sn0 = sn0 + (reply[++ptr] << 8);
                 int sn2sn1sn0 = sn1sn0 + (reply[++ptr] << 16);
-                // Each page appends 15 serials at currentSerialNumber, which only
-                // ClearAllowedSerials resets; 64 slots hold at most 4 full pages plus 4 entries.
+                // Each page appends up to 15 serials at currentSerialNumber, which only
+                // ClearAllowedSerials resets; 64 slots hold 4 full pages and 4 of the fifth.
                 allowedSerialNumbers[currentSerialNumber++] = sn2sn1sn0 + (reply[++ptr] << 24);
             }
             MainFormUpdateSerialsList(allowedSerialNumbers);
