@@ -70,6 +70,19 @@ public class SettingsTests
     }
 
     [Fact]
+    public void BrokenXmlResetsToDefaults()
+    {
+        string path = Path.Combine(TestUtil.NewDir(), "settings.xml");
+        File.WriteAllText(path, "<Settings><Groups><name>Half");
+        string reseted = Path.Combine(Path.GetDirectoryName(path), "SettingReseted.txt");
+        Assert.Empty(new Settings(path).m_Groups);
+        Assert.True(File.Exists(reseted));
+        File.Delete(reseted);
+        Assert.True(new Settings(path).autoUpdateEnabled);
+        Assert.False(File.Exists(reseted));
+    }
+
+    [Fact]
     public void AdminSettingsCarryFtpEntriesIntervalAndFormats()
     {
         string dir = TestUtil.NewDir();

@@ -392,7 +392,14 @@ namespace Desktop.Classes
 
                 m_Groups = new List<Group>();
 
-                // Save inside NewSettings overwrites the file at m_Path with defaults.
+                // Save inside NewSettings overwrites the file at m_Path with defaults, so the file
+                // read here is closed first.
+                if (fs != null)
+                {
+                    reader.Close();
+                    fs.Close();
+                    fs = null;
+                }
                 NewSettings(m_Path);
             }
             finally
@@ -641,12 +648,12 @@ namespace Desktop.Classes
         }
 
         /// <summary>
-        /// Appends to SettingReseted.txt in the folder of settings.dat, by removing that file name
-        /// from m_Path. For example, "C:\App\settings.dat" logs to "C:\App\SettingReseted.txt".
+        /// Appends to SettingReseted.txt in the folder of the settings file at m_Path, whatever its
+        /// name. For example, "C:\App\settings.xml" logs to "C:\App\SettingReseted.txt".
         /// </summary>
         public void WriteSettingsException(Exception ex, string from)
         {
-            StreamWriter writer = new StreamWriter(Path.Combine(this.m_Path.Replace("settings.dat", ""), "SettingReseted.txt"), true);
+            StreamWriter writer = new StreamWriter(Path.Combine(Path.GetDirectoryName(this.m_Path), "SettingReseted.txt"), true);
             writer.AutoFlush = true;
             writer.WriteLine(String.Format("{0}: Settings reseted. Exception: {1}. From: {2}", DateTime.Now.ToString(), ex.ToString(), from));
             writer.Close();
