@@ -1,4 +1,6 @@
 using System;
+using System.Data.SQLite;
+using System.IO;
 using System.Linq;
 using Desktop.Classes;
 using Shared;
@@ -66,6 +68,31 @@ public class CashRegisterTests
         cr.Load(Day, new DateTime(2026, 12, 31), STEP.MONTH);
         Assert.Equal(15.0, cr.m_RecList.Single().Sum);
         Assert.Equal(3, cr.m_RecList[0].Amount);
+
+        // The day a year ends on is not loaded again by the next year.
+        cr.Load(new DateTime(2025, 12, 1), new DateTime(2026, 12, 31), STEP.YEAR);
+        Assert.Equal(15.0, cr.m_RecList.Sum(r => r.Sum));
+    }
+
+    [Fact]
+    public void OldAndEmptyFilesNeitherLoseNorRepeatRows()
+    {
+        // A file whose receipts column is named "Checks" still takes the rows.
+        string dir = TestUtil.NewDir();
+        using (SQLiteConnection c = new SQLiteConnection("Data Source=" + Path.Combine(dir, "CR1.cdb")))
+        {
+            c.Open();
+            new SQLiteCommand("CREATE TABLE [records] ([date] DATE PRIMARY KEY, [time] TIMESTAMP, [hours] INTEGER, [items] INTEGER, [sum] REAL, [Checks] INTEGER default 0)", c).ExecuteNonQuery();
+        }
+        Till(dir, Row(Day.AddHours(10), 2, 5)).SaveOnce(new CashRegisterImportFormat());
+        CashRegister cr = Till(dir);
+        cr.LoadAll();
+        Assert.Equal(new[] { 5.0 }, cr.m_RecList.Select(r => r.Sum));
+
+        // A file without the table counts none of the rows held in memory.
+        cr = Till(TestUtil.NewDir(), Row(Day.AddHours(10), 2, 5));
+        cr.Load(Day, Day.AddDays(2), STEP.DAY);
+        Assert.Equal(0.0, cr.m_RecList.Sum(r => r.Sum));
     }
 
     [Fact]
@@ -79,6 +106,7 @@ public class CashRegisterTests
         Assert.Equal(Day.AddHours(11), cr.m_LastRec);
 
         cr.LoadAll();
+        Assert.Equal(3.0, cr.GetLastRecord().Sum);
         cr.DeleteRecord(0);
         cr.LoadAll();
         Assert.Equal(new[] { 3.0 }, cr.m_RecList.Select(r => r.Sum));

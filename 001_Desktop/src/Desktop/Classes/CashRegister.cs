@@ -55,10 +55,12 @@ namespace Desktop.Classes
                 // and the ALTER would then be tried and fail.
                 if (dataReader.GetString(nameColumn).Equals(columnName))
                 {
+                    dataReader.Close();
                     existsCommand = null;
                     return true;
                 }
             }
+            dataReader.Close();
             existsCommand = null;
             return false;
         }
@@ -172,7 +174,7 @@ namespace Desktop.Classes
                 {
                     // The delete matches on date and on the sum as text with two decimals and a
                     // dot separator, so a record whose stored sum differs in formatting or
-                    // rounding is not removed; a sum of zero or below is sent as "0".
+                    // rounding is not removed; a sum of zero is sent as "0".
                     File.Delete(path);
                 }
                 catch
@@ -275,7 +277,7 @@ namespace Desktop.Classes
                 if (!isChecksExists)
                 {
                     // The ALTER runs in its own transaction, which is committed only if it
-                    // succeeds.
+                    // succeeds and rolled back otherwise, so the save below is not nested in it.
                     SQLiteTransaction alter = conn.BeginTransaction();
                     cmd = new SQLiteCommand("ALTER TABLE [records] ADD COLUMN [checks] INTEGER  default 0 NULL", conn);
                     try
@@ -286,6 +288,7 @@ namespace Desktop.Classes
                     catch (Exception e)
                     {
                         e.ToString();
+                        alter.Rollback();
                     }
                 }
             }
@@ -513,8 +516,8 @@ namespace Desktop.Classes
             }
             SQLiteParameter[] parameters = new SQLiteParameter[2];
             // Example: a sum of 12.5 becomes "12.50" regardless of the current culture's decimal
-            // comma; a negative sum also becomes "0".
-            string sum = crr.Sum > 0 ? string.Format("{0:0.00}", crr.Sum).Replace(',','.') : "0";
+            // comma; a negative sum such as -3 becomes "-3.00", and only a zero sum is sent as "0".
+            string sum = crr.Sum != 0 ? string.Format("{0:0.00}", crr.Sum).Replace(',','.') : "0";
             
             this.db_Cmd = new SQLiteCommand("DELETE FROM records WHERE date=@date AND sum=@sum", db_Conn);
             // The date is matched as "yyyy-MM-dd HH:mm:ss" text built from WhenFull, so it only
@@ -560,8 +563,8 @@ namespace Desktop.Classes
                 {
                     SQLiteDataReader db_Reader = cmd.ExecuteReader();
 
-                    // The list is replaced only after the query succeeds; if the reader throws,
-                    // m_RecList keeps whatever the previous period loaded.
+                    // The list is replaced once the query succeeds; if the query throws, the list is
+                    // emptied, so nothing from an earlier period is counted again.
                     m_RecList = new List<CashRegisterRecord>();
                     while (db_Reader.Read())
                     {
@@ -576,6 +579,7 @@ namespace Desktop.Classes
                 }
                 catch
                 {
+                    m_RecList = new List<CashRegisterRecord>();
                     conn.Close();
                 }
             }
@@ -659,9 +663,9 @@ namespace Desktop.Classes
                 else if (tmpStep == STEP.YEAR)
                 {
                     DayNo = new DateTime(d.Year, 1, 1);
-                    // The year span reaches the same date of the next year, and LoadData adds one
-                    // more day, so both boundary dates are loaded.
-                    LoadData(d, d.AddYears(1));
+                    // The year span ends the day before the same date of the next year, which
+                    // the next span starts on.
+                    LoadData(d, d.AddYears(1).AddDays(-1));
                     d = d.AddYears(1);
                 }
                 //quatrer step
@@ -711,9 +715,10 @@ namespace Desktop.Classes
                     if (tmpStep == STEP.WEEK)
                     {
                         // Shifts the date back to Monday. Example: a Wednesday gives DayOfWeek 3,
-                        // so dw is -2. Sunday gives 0, so dw is +1, which the sign flip below
-                        // turns into -1 and lands on Saturday.
+                        // so dw is -2. Sunday counts as 7, so dw is -6.
                         dw = -1.0 * ((int)Tmp_rec.When.DayOfWeek - 1);
+                        if (Tmp_rec.When.DayOfWeek == DayOfWeek.Sunday)
+                            dw = -6;
                     }
                     else if (tmpStep == STEP.MONTH)
                     {
@@ -775,7 +780,7 @@ namespace Desktop.Classes
                         for (int cnt = 0; cnt < m_RecList.Count; cnt++)
                         {
                             // A placeholder goes in front of the first later record; a missing day
-                            // after the last record finds no such position and is not added.
+                            // after the last record finds no such position and is added at the end.
                             if (newList.When < m_RecList[cnt].When)
                             {
                                 index = cnt;
@@ -785,6 +790,10 @@ namespace Desktop.Classes
                         if (index >= 0)
                         {
                             m_RecList.Insert(index, newList);
+                        }
+                        else
+                        {
+                            m_RecList.Add(newList);
                         }
                     }
                 }
@@ -885,9 +894,9 @@ namespace Desktop.Classes
         {
             if (m_RecList != null && m_RecList.Count > 0)
             {
-                // Returns the first list item, which after LoadAll is the earliest date because of
+                // Returns the last list item, which after LoadAll is the latest date because of
                 // the ascending order.
-                return m_RecList[0];
+                return m_RecList[m_RecList.Count - 1];
             }
             return null;
         }
