@@ -74,7 +74,8 @@ public class ModelTests
     [Fact]
     public void GroupCloneKeepsIdsAndDevices()
     {
-        Group g = new Group(0, "Shop", "");
+        Group g = new Group(0, "Shop", "") { TripleSensor = true, VirtualSensor = true, Threshold = 40, liveReport = new LiveReportUnit { WindowPos = new System.Drawing.Point(5, 6) } };
+        g.m_Users.Add(new User { m_Login = "anna", m_Password = "pw" });
         g.m_Groups.Add(new Group(0, "Entrance", "", g));
         g.m_Sensors.Add(new Sensor("1234567", "Door", "", g) { PosId = "P-1" });
         g.m_CashRegisters.Add(new CashRegister("CR1", "Till", "", g));
@@ -89,6 +90,11 @@ public class ModelTests
         Assert.Same(c, c.m_Sensors[0].m_Group);
         Assert.Equal("CR1", c.m_CashRegisters[0].m_Serial);
         Assert.Equal("777", c.m_LoyaltyButtons[0].m_Serial);
+        Assert.True(c.TripleSensor && c.VirtualSensor);
+        Assert.Equal(40, c.Threshold);
+        Assert.Equal(6, c.liveReport.WindowPos.Y);
+        Assert.Equal("anna", c.m_Users.Single().m_Login);
+        Assert.NotSame(g.m_Users[0], c.m_Users[0]);
         GroupComparer comparer = new GroupComparer();
         Assert.True(comparer.Equals(g, c));
         Assert.False(comparer.Equals(g, g.m_Groups[0]));

@@ -168,13 +168,17 @@ namespace Desktop.Classes
         /// </summary>
         public Object Clone()
         {
-            // Fields not copied here, such as users, statistics, records, TripleSensor,
-            // VirtualSensor, Threshold and liveReport, keep their defaults in the copy.
+            // Fields not copied here, such as statistics and records, keep their defaults in the
+            // copy.
             Group l_copiedGroup = new Group();
             l_copiedGroup.m_Id = m_Id;
             l_copiedGroup.m_Name = m_Name;
             l_copiedGroup.m_Comments = m_Comments;
             l_copiedGroup.DualSensor = DualSensor;
+            l_copiedGroup.TripleSensor = TripleSensor;
+            l_copiedGroup.VirtualSensor = VirtualSensor;
+            l_copiedGroup.Threshold = Threshold;
+            l_copiedGroup.liveReport = liveReport;
             l_copiedGroup.m_Bidirectional = m_Bidirectional;
             l_copiedGroup.m_IdName = m_IdName;
             l_copiedGroup.m_StaffSub = m_StaffSub;
@@ -216,6 +220,15 @@ namespace Desktop.Classes
                 l_copiedCashRegister.m_Comments = cr.m_Comments;
                 l_copiedCashRegister.SETTINGS_FILE_EXT = cr.SETTINGS_FILE_EXT;
                 l_copiedGroup.m_CashRegisters.Add(l_copiedCashRegister);
+            }
+            foreach (User u in m_Users)
+            {
+                User l_copiedUser = new User();
+                l_copiedUser.m_Id = u.m_Id;
+                l_copiedUser.m_Login = u.m_Login;
+                l_copiedUser.m_Password = u.m_Password;
+                l_copiedUser.m_Comment = u.m_Comment;
+                l_copiedGroup.m_Users.Add(l_copiedUser);
             }
             foreach (LoyaltyButton l in m_LoyaltyButtons)
             {
