@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Desktop.Classes;
 using Xunit;
 using Record = Desktop.Classes.Record;
@@ -38,6 +39,10 @@ public class SensorTests
         Assert.Equal(307, r.m_Total);
         Assert.Equal("00300", r.m_VisitsStr.Substring(50, 5));
         Assert.False(r.batteryOk);
+        // A divisor divides the hours and the total, as it does for stored records.
+        Record half = new Record(TestUtil.Packet(Serial, new DateTime(2026, 12, 1), hours), 2, 24);
+        Assert.Equal(150, half.m_Visits[10]);
+        Assert.Equal(153, half.m_Total);
         // Serials from 20000000 to 30000000 are not counters.
         Assert.False(new Record(TestUtil.Packet(25000000, new DateTime(2026, 12, 1), hours), 24).isValid);
     }
@@ -63,6 +68,29 @@ public class SensorTests
         s.Load(new DateTime(2026, 11, 1), new DateTime(2026, 12, 31), STEP.MONTH);
         Assert.Equal(new[] { 1, 35 }, s.m_RecList.Select(r => r.m_Total));
         Assert.Equal(new DateTime(2026, 12, 1), s.m_RecList[1].m_Date);
+
+        // After a first part week, a last full week is one row.
+        s.Load(new DateTime(2026, 11, 25), new DateTime(2026, 12, 6), STEP.WEEK);
+        Assert.Equal(new[] { 0, 28 }, s.m_RecList.Select(r => r.m_Total));
+
+        // After a first part quarter, the next one starts on its first day.
+        s.Load(new DateTime(2026, 9, 15), new DateTime(2026, 12, 31), STEP.QUARTER);
+        Assert.Equal(new[] { 0, 36 }, s.m_RecList.Select(r => r.m_Total));
+
+        // The day a year ends on is not loaded again by the next year.
+        s.Load(new DateTime(2025, 12, 1), new DateTime(2026, 12, 31), STEP.YEAR);
+        Assert.Equal(new[] { 1, 35 }, s.m_RecList.Select(r => r.m_Total));
+    }
+
+    [Fact]
+    public async Task StaffCorrectionEndsWhenTheTotalPassesZero()
+    {
+        Record positive = new Record(new DateTime(2026, 12, 1), new[] { 1, 1, -1 });
+        Record zero = new Record(new DateTime(2026, 12, 1), new[] { 1, -1 });
+        Task correct = Task.Run(() => { Sensor.DoCorrection(5, positive); Sensor.DoCorrection(5, zero); });
+        Assert.Same(correct, await Task.WhenAny(correct, Task.Delay(5000)));
+        Assert.Equal(new[] { 0, 0, -1 }, positive.m_Visits);
+        Assert.Equal(new[] { 1, 0 }, zero.m_Visits);
     }
 
     [Fact]
@@ -84,13 +112,15 @@ public class SensorTests
     public void MergeAddsTheRecordsOfAnotherFile()
     {
         string other = TestUtil.NewDir();
-        SaveDays(NewSensor(other), new DateTime(2026, 12, 5), 2);
+        SaveDays(NewSensor(other), new DateTime(2026, 12, 2), 2);
         string dir = TestUtil.NewDir();
         SaveDays(NewSensor(dir), new DateTime(2026, 12, 1), 2);
         Sensor s = NewSensor(dir);
         s.Merge(Path.Combine(other, Serial + ".sdb"));
         s.LoadAll();
-        Assert.Equal(new[] { 1, 2, 5, 6 }, s.m_RecList.Select(r => r.m_Date.Day));
+        // A day both files hold takes the merged file's row.
+        Assert.Equal(new[] { 1, 2, 3 }, s.m_RecList.Select(r => r.m_Date.Day));
+        Assert.Equal(new[] { 1, 1, 2 }, s.m_RecList.Select(r => r.m_Total));
     }
 
     [Fact]

@@ -212,13 +212,16 @@ namespace Desktop.Classes
             while (i < HRS)
             {
                 // Each hour is a little-endian 16-bit count, from 0 to 65535, also appended as a
-                // five-digit field.
+                // five-digit field. As in the string constructor, the field keeps the count as
+                // read, while the hour and the total are divided by div_by.
                 m_Visits[i] = (int)(buf[start] + (buf[start + 1] << 8));
                 m_Total = m_Total + m_Visits[i];
                 m_VisitsStr = m_VisitsStr + String.Format("{0:00000}", m_Visits[i]);
+                m_Visits[i] = m_Visits[i] / div_by;
                 start = start + 2;
                 ++i;
             }
+            m_Total = m_Total / div_by;
 
         }
 

@@ -547,7 +547,7 @@ namespace Desktop.Classes
                 }
                 db_Reader.Close();
                 db_Cmd = null;
-                db_Conn = null;
+                Disconnect();
             }
 
         }
@@ -613,7 +613,7 @@ namespace Desktop.Classes
                 }
                 db_Reader.Close();
                 db_Cmd = null;
-                db_Conn = null;
+                Disconnect();
             }
 
         }
@@ -668,10 +668,10 @@ namespace Desktop.Classes
             {
                 System.Console.WriteLine("Merging sensor {0} database with {1}", m_Name, filename);
                 // Attaches the given file as "import" and copies its records table with SELECT *,
-                // so both files must have the same column layout. Because date is the primary key,
-                // a date already present makes the whole INSERT fail, and the failure is only
-                // written to the console. The Disconnect below also drops the attachment.
-                db_Cmd = new SQLiteCommand("ATTACH @file AS import; INSERT INTO records SELECT * FROM import.records;", db_Conn);
+                // so both files must have the same column layout. A date already present is
+                // replaced by the imported row, as a save does; any failure is only written to the
+                // console. The Disconnect below also drops the attachment.
+                db_Cmd = new SQLiteCommand("ATTACH @file AS import; INSERT OR REPLACE INTO records SELECT * FROM import.records;", db_Conn);
                 db_Cmd.Parameters.AddWithValue("@file", filename);
                 try
                 {
@@ -1313,7 +1313,7 @@ namespace Desktop.Classes
                 }
                 db_Reader.Close();
                 db_Cmd = null;
-                db_Conn = null;
+                Disconnect();
             }
 
         }
@@ -1392,8 +1392,8 @@ namespace Desktop.Classes
                             break;
                         }
                     }
-                    // Stops once the total is 0, even if some correction is left.
-                    if (r.m_Total == 0)
+                    // Stops once the total reaches 0, even if some correction is left.
+                    if (r.m_Total >= 0)
                     {
                         break;
                     }
@@ -1416,7 +1416,7 @@ namespace Desktop.Classes
                             break;
                         }
                     }
-                    if (r.m_Total == 0)
+                    if (r.m_Total <= 0)
                     {
                         break;
                     }
@@ -1689,9 +1689,9 @@ namespace Desktop.Classes
 
                         this.Load(walker, walker.AddDays(daysInWeek-1));
                         walker = walker.AddDays(daysInWeek);
-                        // The chunk length goes back to 7 only when at least 7 days remain after
-                        // the step.
-                        if ((end - walker).TotalDays >= 7) daysInWeek = 7;
+                        // The chunk length goes back to 7 when at least 7 days remain after the
+                        // step.
+                        if ((end - walker).TotalDays >= 6) daysInWeek = 7;
                     }
                     else if (realStep == STEP.MONTH)
                     {
@@ -1723,7 +1723,9 @@ namespace Desktop.Classes
                         // Taken before walker moves, so the date offset below refers to this
                         // chunk's year.
                         startOfYear = new DateTime(walker.Year, 1, 1);
-                        this.Load(walker, walker.AddYears(1));
+                        // Both ends are inclusive, so the chunk ends the day before the next
+                        // chunk starts.
+                        this.Load(walker, walker.AddYears(1).AddDays(-1));
                         walker = walker.AddYears(1);
 
 
@@ -1738,9 +1740,10 @@ namespace Desktop.Classes
                         td = td.AddMonths(1);
 
                         this.Load(fromd, td.AddDays(-1));
-                        // Walker advances three months without snapping to the quarter start.
-                        // Starting on May 15, the next chunk runs from Aug 15 to Sep 30.
-                        walker = walker.AddMonths(3);
+                        // Walker moves to the start of the next quarter, so only the first chunk
+                        // can start mid-quarter. Starting on May 15, the next chunk runs from Jul 1
+                        // to Sep 30.
+                        walker = td;
                     }
                     foreach (Record tr in m_RecList)
                     {
@@ -1811,7 +1814,7 @@ namespace Desktop.Classes
        
             }
 
-            db_Conn = null;
+            Disconnect();
             db_Cmd = null;
 
             // Reloads the extended lists on every call, opening its own connection.
