@@ -40,6 +40,7 @@ public class SettingsTests
         s.SavedReports.Add(new SavedReport { name = "Weekly", AutoExport = true, simpleCustomPeriod = SimpleCustomPeriods.LastWeek });
         s.m_ExportTimes.Add(new DateTime(2026, 1, 1, 14, 30, 0));
         s.apiKeys["shop"] = "key-1";
+        s.lockPass = "1234";
         s.Save();
 
         if (name.EndsWith(".dat"))
@@ -56,6 +57,9 @@ public class SettingsTests
         Assert.Equal(SimpleCustomPeriods.LastWeek, t.SavedReports[0].simpleCustomPeriod);
         Assert.Equal(14, t.m_ExportTimes[0].Hour);
         Assert.Equal("key-1", t.apiKeys["shop"]);
+        // The lock password reads back as it was saved, also after a second save.
+        t.Save();
+        Assert.Equal("1234", new Settings(path).lockPass);
     }
 
     [Fact]

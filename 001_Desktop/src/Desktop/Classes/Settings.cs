@@ -303,7 +303,7 @@ namespace Desktop.Classes
                 ftpUser = tmp.ftpUser;
                 ftpPass = tmp.ftpPass;
                 collectionInterval = tmp.collectionInterval;
-                lockPass = Crypto.Encrypt(tmp.lockPass); clientID = tmp.clientID; m_PasswordProtection = tmp.m_PasswordProtection; m_ShowSensorsData = tmp.m_ShowSensorsData;
+                lockPass = tmp.lockPass; clientID = tmp.clientID; m_PasswordProtection = tmp.m_PasswordProtection; m_ShowSensorsData = tmp.m_ShowSensorsData;
                 sensorQueryInterval = tmp.sensorQueryInterval; alarmThreshold = tmp.alarmThreshold; showBatteryIcon = tmp.showBatteryIcon;
                 ftpFunc = tmp.ftpFunc;
                 localNetworkResourcePath = tmp.localNetworkResourcePath;
@@ -443,6 +443,8 @@ namespace Desktop.Classes
             }
             catch (Exception ex)
             {
+                if (File.Exists(DecryptName))
+                    File.Delete(DecryptName);
                 WriteSettingsException(ex, "LoadDAT");
                 Console.WriteLine("Settings file decryption failed.");
                 // On a failed decrypt, defaults are written over the source, and isSettingsReset
@@ -612,8 +614,11 @@ namespace Desktop.Classes
                             string l_Path = this.m_Path;
                             this.lastSensorId = Sensor.lastId;
                             this.lastGroupId = Group.lastId;
+                            // The plain XML file is marked hidden every time it is written; the mark
+                            // is taken off first, because a hidden file cannot be created over.
+                            if (File.Exists(l_Path))
+                                File.SetAttributes(l_Path, FileAttributes.Normal);
                             FileStream fs = new FileStream(l_Path, FileMode.Create);
-                            // The plain XML file is marked hidden every time it is written.
                             File.SetAttributes(l_Path, FileAttributes.Hidden);
 
                             var settings = new XmlWriterSettings();
@@ -662,7 +667,7 @@ namespace Desktop.Classes
         /// <summary>
         /// Imports FTP-related settings from an encrypted settings file. Returns false for an empty
         /// file, a failed decrypt, or an import that holds several FTP entries when only one exists
-        /// locally. Deserialize errors propagate to the caller.
+        /// locally. Deserialize errors propagate to the caller once the decrypted copy is deleted.
         /// </summary>
         public bool LoadFTPSetting(string path)
         {
@@ -686,7 +691,17 @@ namespace Desktop.Classes
                 return false;
             }
 
-            Settings tmp = (Settings)serializer.Deserialize(fs);
+            Settings tmp;
+            try
+            {
+                tmp = (Settings)serializer.Deserialize(fs);
+            }
+            catch
+            {
+                fs.Close();
+                File.Delete(l_Path);
+                throw;
+            }
             if (ftpInfos.Count == 1 && tmp.ftpInfos.Count > 1) {
                 fs.Close();
                 File.Delete(l_Path);
@@ -694,11 +709,12 @@ namespace Desktop.Classes
             }
             else
             {
-                // With exactly one local entry, only that entry is replaced. Otherwise the whole
-                // list is taken from the file.
+                // With exactly one local entry, only that entry is replaced, and it is kept when
+                // the file has none. Otherwise the whole list is taken from the file.
                 if (ftpInfos.Count == 1)
                 {
-                    ftpInfos[0] = tmp.ftpInfos[0];
+                    if (tmp.ftpInfos.Count > 0)
+                        ftpInfos[0] = tmp.ftpInfos[0];
                 }
                 else
                     ftpInfos = tmp.ftpInfos;
