@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using Desktop.Classes;
 using Xunit;
@@ -135,12 +136,14 @@ public class CollectorTests
         Plug(Reply(13), Reply(11), Reply(5));
         Syrevex.AddNewSerialToList(1234567);
         Syrevex.DeleteAllowedSerials(new long[] { 1234567, 0, 1 });
-        Syrevex.SetSettings(true, false, 300, 2, 0);
+        Syrevex.SetSettings(true, false, 300, 2, 1);
         WaitForLog("Collector removed.");
         string[] sent = Sent();
         Assert.StartsWith("00 0D 87 D6 12 00 FF", sent[0]);
-        Assert.StartsWith("00 0B 03 87 D6 12 00 01 00 00 00 FF", sent[1]);
+        Assert.StartsWith("00 0B 02 87 D6 12 00 01 00 00 00 FF", sent[1]);
         Assert.StartsWith("00 05 00 00 00 01 00 2C 01 02 00 FF", sent[2]);
+        // The beep mode is sent at its status offset.
+        Assert.Equal("01", sent[2].Split(' ')[23]);
         Assert.EndsWith("FF FF FF FF FF FF", sent[2]);
         Assert.Contains(log, l => l.Contains("New serial number added to list."));
         Assert.Contains(log, l => l.Contains("Serial number(s) removed from list."));
@@ -164,6 +167,41 @@ public class CollectorTests
         Assert.Equal(8080u, Syrevex._TCPIPRemoteServerPort);
         Assert.Equal(15u, Syrevex._TCPIPUploadInterval);
         Assert.True(Syrevex._TCPIPAutoGetSettings);
+    }
+
+    [Fact]
+    public void NetworkSettingsAreWrittenWhereTheRepliesReadThem()
+    {
+        Syrevex._TCPIPRemoteServerIP = IPAddress.Parse("127.0.0.9");
+        Syrevex._TCPIPRemoteServerPort = 8080;
+        Syrevex._TCPIPLocalIP = Syrevex._TCPIPLocalMask = Syrevex._TCPIPLocalGateway = IPAddress.Any;
+        Syrevex.RelayIncomingPreset = 42;
+        Syrevex._GPRSAccessPointName = "apn";
+        Syrevex._GPRSUsername = "user";
+        Syrevex._GPRSPassword = "pw";
+        Plug(Reply(18), Reply(19), Reply(20));
+        Syrevex.SetTCPIPsettings();
+        Syrevex.SetGPRSsettings();
+        WaitForLog("Collector removed.");
+        string[] sent = Sent();
+        // The incoming preset at TCPIPsettings.IncomingPresetLow, the server address in reverse,
+        // and the APN ending at its first 0x00.
+        Assert.Equal("2A", sent[0].Split(' ')[33]);
+        Assert.StartsWith("00 13 FF 09 00 00 7F 90 1F", sent[1]);
+        Assert.StartsWith("00 14 61 70 6E 00", sent[2]);
+    }
+
+    [Fact]
+    public void CollectorIsNotErasedWhenTheDataIsNotSaved()
+    {
+        Syrevex.CurrentSettings.eraseCollectorAfterReading = true;
+        Directory.CreateDirectory(Path.Combine(work, Serial + ".sdb"));
+        // The counter's file cannot be written where a folder of its name stands.
+        Plug(Reply(4, 1, 0, 0), TestUtil.Packet(Serial, DateTime.Today, TestUtil.Hours(9, 4), true, 7), Reply(9));
+        Syrevex.Collect(AutoImportOptions.None);
+        WaitForLog("Collector removed.");
+        Assert.Contains(log, l => l.Contains("Saving sensor " + Serial + " data failed"));
+        Assert.Equal(new[] { "04", "07", "09" }, Sent().Select(l => l.Substring(3, 2)));
     }
 
     [Fact]

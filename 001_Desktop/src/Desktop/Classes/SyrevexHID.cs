@@ -406,7 +406,7 @@ namespace Desktop.Classes
                 if (currentAppType == ApplicationType.USBConfigurator) {
                     Log("Collector has {0} today's notes.", ConnectedCount);
                 } else {
-                    Log("Collector has {0} stored notes and {1} today's notes.", StoredNotesRead, TodayNotesRead);
+                    Log("Collector has {0} stored notes and {1} today's notes.", StoredNotesCount, ConnectedCount);
                 }
             }
         }
@@ -675,7 +675,7 @@ namespace Desktop.Classes
             return true;
         }
 
-        private static void UpdateSensor_Phase2(Sensor s)
+        private static bool UpdateSensor_Phase2(Sensor s)
         {
             // Only a sensor with no stored count takes its last date and count from the records
             // added in this session.
@@ -685,13 +685,16 @@ namespace Desktop.Classes
                     s.m_Records = (uint)s.m_RecList.Count;
                 }
             }
-            // A save failure is swallowed, and the records stay in memory for the next pass.
+            // A save failure is logged and reported, and the records stay in memory for the next
+            // pass.
             try {
                 s.Save();
                 s.m_RecList.Clear();
-            } catch {
-
+            } catch (Exception ex) {
+                Log("Saving sensor {0} data failed: {1}", s.m_Serial, ex.Message);
+                return false;
             }
+            return true;
         }
 
         private static void FinalizeRecordRead_2()
@@ -700,10 +703,13 @@ namespace Desktop.Classes
 
             Log("Finalize data collection");
 
-            // tmpRecList is not cleared here, so records build up across configurator sessions.
+            // The lists are cleared afterwards, so the next configurator session adds only its own
+            // records.
             foreach (Record r in tmpRecList) {
                 UpdateSensor_Phase1_2(r, RecType.Regular);
             }
+            tmpRecList.Clear();
+            tmpErrList.Clear();
 
             MainFormUpdateSensors(onlineRecords);
             onlineRecords.Clear();
@@ -732,8 +738,9 @@ namespace Desktop.Classes
             tmpErrList.Clear();
 
             Log("Apply Records Phase 2");
+            bool saved = true;
             foreach (Sensor s in sensorsList) {
-                UpdateSensor_Phase2(s);
+                saved = UpdateSensor_Phase2(s) && saved;
             }
 
             MainFormUpdateSensors(onlineRecords);
@@ -743,7 +750,7 @@ namespace Desktop.Classes
             CurrentSettings.Save();
 
             // Memory is cleared only after the data is saved locally.
-            if (CurrentSettings.eraseCollectorAfterReading) {
+            if (CurrentSettings.eraseCollectorAfterReading && saved) {
                 ClearCollectorMemory();
             }
 
@@ -840,10 +847,11 @@ namespace Desktop.Classes
         public static void DataRead(HidDeviceData buf)
         {
             byte response;
-            // Any read, even a failed one, stops the timeout; on failure ready stays false and
-            // queued commands are not sent.
+            // Any read, even a failed one, stops the timeout; after a failed read the collector
+            // takes commands again, as after a timeout, unless it is gone.
             TimeoutStop();
             if (buf.Status != HidDeviceData.ReadStatus.Success) {
+                ready = collector.IsConnected;
                 return;
             }
 
@@ -1098,10 +1106,9 @@ namespace Desktop.Classes
 
             b[bptr++] = 0;
             b[bptr++] = _DeleteSerialsFromList;
-            // The count byte includes zero entries, but zero serials are skipped, so the count can
-            // be larger than the number of serials written. More than 15 serials run past the
-            // 65-byte buffer.
-            b[bptr++] = (byte)serialNumbers.Length;
+            // Zero entries are skipped and not counted. More than 15 serials run past the 65-byte
+            // buffer.
+            b[bptr++] = (byte)serialNumbers.Count(sn => sn != 0);
 
             for (int i = 0; i < serialNumbers.Length; i++) {
                 if (serialNumbers[i] == 0) {
@@ -1182,6 +1189,8 @@ namespace Desktop.Classes
             b[bptr++] = (byte)((alarmThreshold) & 0xff);
             b[bptr++] = (byte)((alarmThreshold >> 8) & 0xff);
             for (; bptr < 65; bptr++) b[bptr] = _NOT_USED;
+            // The beep mode goes one above its Status offset, like the values above.
+            b[(byte)Status.BeepWhenCrossing + 1] = (byte)beepToggle;
             // Without timeSync, the time bytes stay 0xFF.
             if (timeSync) {
                 b[59] = (byte)DateTime.Now.Hour;
@@ -1374,6 +1383,9 @@ namespace Desktop.Classes
 
             b[bptr++] = (byte)((_TCPIPUploadInterval) & 0xff);
             b[bptr++] = (byte)((_TCPIPUploadInterval >> 8) & 0xff);
+            // The six CollectorMac slots are skipped and left as 0 too, so the presets land at
+            // the offsets GetTCPIPsettings_Reply reads them from.
+            bptr += 6;
             b[bptr++] = (byte)(RelayIncomingPreset & 0xff);
             b[bptr++] = (byte)(RelayIncomingPreset >> 8 & 0xff);
             b[bptr++] = (byte)(RelayIncomingPreset >> 16 & 0xff);
@@ -1407,13 +1419,13 @@ namespace Desktop.Classes
             b[bptr++] = _SetGPRSsettings1;
             {
                 b[bptr++] = _NOT_USED;
-                // Unlike SetTCPIPsettings, this writes the octets in GetAddressBytes order, not
-                // reversed.
+                // As in SetTCPIPsettings, the octets are written in reverse, the order
+                // GetGPRSsettings_Reply reads them in.
                 byte[] baddr = _TCPIPRemoteServerIP.GetAddressBytes();
-                b[bptr++] = baddr[0];
-                b[bptr++] = baddr[1];
-                b[bptr++] = baddr[2];
                 b[bptr++] = baddr[3];
+                b[bptr++] = baddr[2];
+                b[bptr++] = baddr[1];
+                b[bptr++] = baddr[0];
                 b[bptr++] = (byte)((_TCPIPRemoteServerPort) & 0xff);
                 b[bptr++] = (byte)((_TCPIPRemoteServerPort >> 8) & 0xff);
             }
@@ -1440,24 +1452,23 @@ namespace Desktop.Classes
             for (int i = 0; i < apn.Length; i++) {
                 b[bptr++] = (byte)apn[i];
             }
-            // Unused field space is padded with 0xFF, while GetGPRSsettings_Reply stops reading at
-            // 0x00.
+            // Unused field space is padded with 0x00, where GetGPRSsettings_Reply stops reading.
             for (int i = 0; i < ((int)GPRSsettings2.APNASCIILast - (int)GPRSsettings2.APNASCIIFirst + 1) - apn.Length; i++) {
-                b[bptr++] = _NOT_USED;
+                b[bptr++] = 0;
             }
 
             for (int i = 0; i < username.Length; i++) {
                 b[bptr++] = (byte)username[i];
             }
             for (int i = 0; i < ((int)GPRSsettings2.GPRSNameLast - (int)GPRSsettings2.GPRSNameFirst + 1) - username.Length; i++) {
-                b[bptr++] = _NOT_USED;
+                b[bptr++] = 0;
             }
 
             for (int i = 0; i < password.Length; i++) {
                 b[bptr++] = (byte)password[i];
             }
             for (int i = 0; i < ((int)GPRSsettings2.GPRSPassLast - (int)GPRSsettings2.GPRSPassFirst + 1) - password.Length; i++ ) {
-                b[bptr++] = _NOT_USED;
+                b[bptr++] = 0;
             }
 
             for (; bptr < 65; bptr++) b[bptr] = _NOT_USED;
@@ -1630,10 +1641,9 @@ namespace Desktop.Classes
             }
             cashRegistersList.AddRange(g.m_CashRegisters);
             foreach (Group tmpgrp in g.m_Groups) {
-                // This checks and assigns the parent group id, not the child's, and only when the
-                // group has children.
-                if (g.m_Id == 0) {
-                    g.m_Id = Group.lastId++;
+                // Child groups without an id get the next id from Group.lastId.
+                if (tmpgrp.m_Id == 0) {
+                    tmpgrp.m_Id = Group.lastId++;
                 }
                 LoadSensors(tmpgrp);
             }
@@ -1727,9 +1737,9 @@ namespace Desktop.Classes
 
         public static void SearchTreeBySerialNumber(TreeView t, TreeNode rootNode, string searchSerialNumber)
         {
-            // The search term is not lowercased, so it only matches lowercased serials if it is
-            // lowercase itself.
+            // The search term is lowercased like the serials, so the search ignores case.
             if (String.IsNullOrEmpty(searchSerialNumber)) return;
+            searchSerialNumber = searchSerialNumber.ToLower();
             IEnumerable<TreeDevNode> l =
               from n in t.FlattenTree()
               let dn = new TreeDevNode() { node = n, devNode = (DevNode)n.Tag }
