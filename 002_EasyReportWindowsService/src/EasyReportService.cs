@@ -7,6 +7,8 @@ namespace EasyReportWindowsService
     public class EasyReportService : ServiceBase
     {
         private static Importer importer;
+        // Set while the service is paused, and while the importer is torn down for a sleep.
+        private static bool paused, suspended;
 
         public EasyReportService()
         {
@@ -47,6 +49,7 @@ namespace EasyReportWindowsService
 
             // Pause cleaned the previous importer's timers, so continue builds a new one instead
             // of restarting the old one.
+            paused = false;
             importer = new Importer();
             importer.Start();
         }
@@ -99,6 +102,7 @@ namespace EasyReportWindowsService
         protected override void OnPause()
         {
             base.OnPause();
+            paused = true;
 
             importer.StopTimers();
             importer.CleanTimers();
@@ -118,8 +122,10 @@ namespace EasyReportWindowsService
 
         protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus)
         {
-            if (powerStatus == PowerBroadcastStatus.Suspend)
+            // A paused service has no running importer; continue builds it.
+            if (powerStatus == PowerBroadcastStatus.Suspend && !paused)
             {
+                suspended = true;
                 importer.StopTimers();
                 importer.CleanTimers();
 
@@ -136,8 +142,11 @@ namespace EasyReportWindowsService
                 }
             }
             
-            if (powerStatus == PowerBroadcastStatus.ResumeSuspend)
+            // An unattended wake sends only ResumeAutomatic, a wake by a user both; the importer
+            // is built once.
+            if ((powerStatus == PowerBroadcastStatus.ResumeAutomatic || powerStatus == PowerBroadcastStatus.ResumeSuspend) && suspended)
             {
+                suspended = false;
                 using (var eventLog = new EventLog("Application"))
                 {
                     eventLog.Source = "Application";

@@ -26,6 +26,7 @@ namespace EasyReportWindowsService.Classes
         private Timer autoExportTimer;
         private DateTime nextAutoImport;
         private DateTime importTimeStart = DateTime.MinValue;
+        private DateTime lastAutoExport = DateTime.MinValue;
         private List<Group> groupsForExport = new List<Group>();
         private List<Sensor> sensorsForExport = new List<Sensor>();
         private List<CashRegister> cashregistersForExport = new List<CashRegister>();
@@ -138,7 +139,7 @@ namespace EasyReportWindowsService.Classes
 
         public void Start()
         {
-            autoImportTimer.Start();
+            autoImportTimer?.Start();
         }
         public void Stop()
         {
@@ -153,8 +154,9 @@ namespace EasyReportWindowsService.Classes
         {
             try
             {
-                // If the previous export is still running, this tick is skipped entirely.
-                if (!exportWorker.IsBusy)
+                // If the previous export or an import is still running, this tick is skipped
+                // entirely, so import and export never overlap.
+                if (!exportWorker.IsBusy && !bgImporter.IsBusy)
                 {
                     // The export times are copied to a list so the loop does not enumerate the
                     // settings collection while another thread replaces it.
@@ -166,10 +168,12 @@ namespace EasyReportWindowsService.Classes
                         // Both sides are truncated to whole minutes, so d is 0 when the current
                         // minute equals the export minute. It is a multiple of 60 otherwise.
                         // Example: export at 14:30 and now 14:30:45 gives d = 0, so the export
-                        // runs; at 14:29 d = 60, so it does not.
+                        // runs; at 14:29 d = 60, so it does not. An export time already started
+                        // today is not started again by the later ticks of its minute.
                         TimeSpan d = DateTime.Now.Date.AddHours(hour).AddMinutes(minute) - DateTime.Now.Date.AddHours(DateTime.Now.TimeOfDay.Hours).AddMinutes(DateTime.Now.TimeOfDay.Minutes);
-                        if (d.TotalSeconds.IsBetween(0, 10) && !CheckForEasyReportRunning())
+                        if (d.TotalSeconds.IsBetween(0, 10) && lastAutoExport != DateTime.Now.Date.AddHours(hour).AddMinutes(minute) && !CheckForEasyReportRunning())
                         {
+                            lastAutoExport = DateTime.Now.Date.AddHours(hour).AddMinutes(minute);
                             exportWorker.RunWorkerAsync();
                             // Only one export is started per tick, even if several times match.
                             break;
@@ -235,10 +239,13 @@ namespace EasyReportWindowsService.Classes
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // On any failure, settings are reloaded and the marker is removed, so the next
-                    // tick starts from a known state.
+                    // On any failure, the error is logged, the timer, which the import start may
+                    // have stopped, runs again, settings are reloaded and the marker is removed,
+                    // so the next tick starts from a known state.
+                    Logger.WriteLine(ex.ToString());
+                    Start();
                     SettingsAndLangugesLoading();
                     string tempFileName = Path.Combine(Syrevex.GetWorkingDirectory(), importFileName);
                     if (File.Exists(tempFileName)) File.Delete(tempFileName);
@@ -282,8 +289,12 @@ namespace EasyReportWindowsService.Classes
                     // duration is meaningless.
                     TimeSpan importTime = DateTime.Now.Subtract(importTimeStart);
                     // Only the hours, minutes and seconds of the duration are shown. An import
-                    // lasting longer than a day loses the days.
-                    Syrevex.CurrentSettings.lastImportTime = string.Format(lang.siMessage + ": {0}." + lang.lbLastImport[1] + " {1:00}:{2:00}:{3:00}.", DateTime.Now, importTime.Hours, importTime.Minutes, importTime.Seconds);
+                    // lasting longer than a day loses the days. A failed import is logged and
+                    // leaves the last import time as it was.
+                    if (e.Error != null)
+                        Logger.WriteLine(e.Error.ToString());
+                    else
+                        Syrevex.CurrentSettings.lastImportTime = string.Format(lang.siMessage + ": {0}." + lang.lbLastImport[1] + " {1:00}:{2:00}:{3:00}.", DateTime.Now, importTime.Hours, importTime.Minutes, importTime.Seconds);
                     Syrevex.CurrentSettings.Save();
                     string tempFileName = Path.Combine(Syrevex.GetWorkingDirectory(), importFileName);
                     if (File.Exists(tempFileName)) File.Delete(tempFileName);
@@ -295,9 +306,6 @@ namespace EasyReportWindowsService.Classes
                         Logger.WriteLine(string.Format(("Next import: {0}"), nextAutoImport.ToShortTimeString()));
                     }
                     #endregion
-                    // The timer is restarted even when ftpInterval is 0. The next tick will then
-                    // import again right away.
-                    Start();
                 }
                 catch (Exception ex)
                 {
@@ -305,6 +313,9 @@ namespace EasyReportWindowsService.Classes
                 }
                 finally
                 {
+                    // The timer is restarted even when ftpInterval is 0 or the handler hit an
+                    // exception. The next tick will then import again right away.
+                    Start();
                     // This signals even when the completion handler hit an exception, so waiters
                     // are never left blocked.
                     _resetImportEvent.Set();
@@ -359,6 +370,8 @@ namespace EasyReportWindowsService.Classes
         /// </summary>
         private void CheckFTPSettings()
         {
+            // Reset first, so a value left by the last download cannot stop the import below.
+            ftpSettingExist = false;
             foreach (var i in Syrevex.CurrentSettings.ftpInfos)
             {
                 ftpSettingExist = false;
@@ -451,11 +464,11 @@ namespace EasyReportWindowsService.Classes
             catch (Exception ex)
             {
                 // Download errors go to the Windows Application event log, not to service.log.
-                // They are written as Information with event id 101.
+                // They are written as Error with event id 101.
                 using (EventLog eventLog = new EventLog("Application"))
                 {
                     eventLog.Source = "Application";
-                    eventLog.WriteEntry("Error in download: " + ex.ToString(), EventLogEntryType.Information, 101, 1);
+                    eventLog.WriteEntry("Error in download: " + ex.ToString(), EventLogEntryType.Error, 101, 1);
                 }
             }
         }
@@ -703,12 +716,13 @@ namespace EasyReportWindowsService.Classes
         #region Timer control
         public void StopTimers()
         {
-            autoExportTimer.Stop();
-            autoImportTimer.Stop();
+            autoExportTimer?.Stop();
+            autoImportTimer?.Stop();
         }
         /// <summary>
-        /// The timers are dropped without being disposed. Start, Stop or StopTimers after this
-        /// would throw.
+        /// The timers are dropped without being disposed. Stop after this would throw; Start and
+        /// StopTimers do nothing, so an import that ends after a pause and a paused service's
+        /// stop go through.
         /// </summary>
         public void CleanTimers()
         {

@@ -13,6 +13,8 @@ namespace EasyReportWindowsServiceUserAccount {
         /// instances are only dropped, never stopped here.
         /// </summary>
         private static EasyReportWindowsService.Classes.Importer importer;
+        // Set while the service is paused, and while the importer is torn down for a sleep.
+        private static bool paused, suspended;
         private IContainer components = null;
 
         public EasyReportService() {
@@ -42,6 +44,7 @@ namespace EasyReportWindowsServiceUserAccount {
             }
             // Continue follows a pause that cleaned the timers, so a new importer is built instead
             // of restarting the old one.
+            paused = false;
             importer = new Importer();
             importer.Start();
         }
@@ -96,6 +99,7 @@ namespace EasyReportWindowsServiceUserAccount {
         /// </summary>
         protected override void OnPause() {
             base.OnPause();
+            paused = true;
 
             importer.StopTimers();
             importer.CleanTimers();
@@ -117,8 +121,9 @@ namespace EasyReportWindowsServiceUserAccount {
 
         protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus) {
             // Suspend drains running jobs before the machine sleeps; the log entry reads "stopped"
-            // like a real stop.
-            if(powerStatus == PowerBroadcastStatus.Suspend) {
+            // like a real stop. A paused service has no running importer; continue builds it.
+            if(powerStatus == PowerBroadcastStatus.Suspend && !paused) {
+                suspended = true;
 
                 importer.StopTimers();
                 importer.CleanTimers();
@@ -137,7 +142,10 @@ namespace EasyReportWindowsServiceUserAccount {
                 }
             }
 
-            if(powerStatus == PowerBroadcastStatus.ResumeSuspend) {                                                
+            // An unattended wake sends only ResumeAutomatic, a wake by a user both; the importer
+            // is built once.
+            if((powerStatus == PowerBroadcastStatus.ResumeAutomatic || powerStatus == PowerBroadcastStatus.ResumeSuspend) && suspended) {
+                suspended = false;
                 using(EventLog eventLog = new EventLog("Application")) {
                     eventLog.Source = "Application";
                     eventLog.WriteEntry("Service started", EventLogEntryType.Information, 101, 1);

@@ -33,6 +33,7 @@ namespace EasyReportWindowsService.Classes
         private System.Timers.Timer autoImportTimer;
         private System.Timers.Timer autoExportTimer;
         private DateTime importTimeStart = DateTime.MinValue;
+        private DateTime lastAutoExport = DateTime.MinValue;
         public BackgroundWorker exportWorker;
         private DateTime nextAutoImport;
         private List<Group> groupsForExport = new List<Group>();
@@ -167,13 +168,13 @@ namespace EasyReportWindowsService.Classes
 
         /// <summary>
         /// Starts an export when the current minute equals a configured export time. A busy export
-        /// worker or a running desktop application skips this tick.
+        /// worker, a running import or a running desktop application skips this tick.
         /// </summary>
         private void autoExportTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             try
             {
-                if (!exportWorker.IsBusy)
+                if (!exportWorker.IsBusy && !bgImporter.IsBusy)
                 {
                     // Copies the list so later edits to the settings do not disturb the loop
                     // below.
@@ -187,11 +188,11 @@ namespace EasyReportWindowsService.Classes
                         var dif = _exportTime - new DateTime(DateTime.Now.Date.AddHours(DateTime.Now.TimeOfDay.Hours).AddMinutes(DateTime.Now.TimeOfDay.Minutes).Ticks);
 
                         // Only a dif of exactly 0 can match here, since both times are whole
-                        // minutes. IsBusy then blocks repeat starts only while the export is still
-                        // running. An export that finishes within the same minute can start again
-                        // on a later tick.
-                        if (dif.TotalSeconds.IsBetween(0, 10) && !CheckForEasyReportRunning())
+                        // minutes. An export time already started today is not started again, so
+                        // an export that finishes within the same minute does not run twice.
+                        if (dif.TotalSeconds.IsBetween(0, 10) && lastAutoExport != _exportTime && !CheckForEasyReportRunning())
                         {
+                            lastAutoExport = _exportTime;
                             exportWorker.RunWorkerAsync();
                             // Only one export runs per tick, even when several times match.
                             break;
@@ -271,8 +272,12 @@ namespace EasyReportWindowsService.Classes
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    // The error is logged and polling, which the import start may have paused,
+                    // runs again.
+                    Logger.WriteLine(ex.ToString());
+                    Start();
                     SettingsAndLangugesLoading();
 
                     var path = Path.Combine(Syrevex.GetWorkingDirectory(), importFileName);
@@ -317,8 +322,12 @@ namespace EasyReportWindowsService.Classes
                 // stage.
                 var elapsed = DateTime.Now.Subtract(importTimeStart);
                 // The time taken is shown as hh:mm:ss with two digits each. Runs of a day or more
-                // lose the days, because only the Hours component is used.
-                Syrevex.CurrentSettings.lastImportTime = string.Format(_lang.siMessage + ": {0}." + _lang.lbLastImport[1] +" {1:00}:{2:00}:{3:00}.", DateTime.Now, elapsed.Hours, elapsed.Minutes, elapsed.Seconds);
+                // lose the days, because only the Hours component is used. A failed import is
+                // logged and leaves the last import time as it was.
+                if (e.Error != null)
+                    Logger.WriteLine(e.Error.ToString());
+                else
+                    Syrevex.CurrentSettings.lastImportTime = string.Format(_lang.siMessage + ": {0}." + _lang.lbLastImport[1] +" {1:00}:{2:00}:{3:00}.", DateTime.Now, elapsed.Hours, elapsed.Minutes, elapsed.Seconds);
                 Syrevex.CurrentSettings.Save();
 
                 var path = Path.Combine(Syrevex.GetWorkingDirectory(), importFileName);
@@ -337,9 +346,6 @@ namespace EasyReportWindowsService.Classes
                     Logger.WriteLine(string.Format("Next import: {0}", nextAutoImport.ToShortTimeString()));
                 }
 
-                // Restarts polling that was stopped when the import began. If anything above
-                // throws, this is skipped and polling stays stopped.
-                Start();
             }
             catch (Exception ex)
             {
@@ -347,6 +353,9 @@ namespace EasyReportWindowsService.Classes
             }
             finally
             {
+                // Restarts polling that was stopped when the import began, also when anything
+                // above throws.
+                Start();
                 _resetImportEvent.Set();
             }
         }
@@ -357,7 +366,7 @@ namespace EasyReportWindowsService.Classes
 
         public void Start()
         {
-            autoImportTimer.Start();
+            autoImportTimer?.Start();
         }
 
         public void Stop()
@@ -430,6 +439,8 @@ namespace EasyReportWindowsService.Classes
         /// </summary>
         private void CheckFTPSettings()
         {
+            // Reset first, so a value left by the last download cannot stop the import below.
+            ftpSettingExist = false;
             foreach (FtpInfo ftpInfo in Syrevex.CurrentSettings.ftpInfos)
             {
                 // Reset for each source, so after the loop the flag reflects only the source that
@@ -554,7 +565,7 @@ namespace EasyReportWindowsService.Classes
                 using (EventLog eventLog = new EventLog("Application"))
                 {
                     eventLog.Source = "Application";
-                    eventLog.WriteEntry("Error in download: " + ex.ToString(), EventLogEntryType.Information, 101, (short)1);
+                    eventLog.WriteEntry("Error in download: " + ex.ToString(), EventLogEntryType.Error, 101, (short)1);
                 }
             }
         }
@@ -800,12 +811,14 @@ namespace EasyReportWindowsService.Classes
 
         public void StopTimers()
         {
-            autoExportTimer.Stop();
-            autoImportTimer.Stop();
+            autoExportTimer?.Stop();
+            autoImportTimer?.Stop();
         }
 
         /// <summary>
-        /// Drops the timer references without disposing them. Call StopTimers first.
+        /// Drops the timer references without disposing them. Call StopTimers first. Start and
+        /// StopTimers then do nothing, so an import that ends after a pause and a paused service's
+        /// stop go through.
         /// </summary>
         public void CleanTimers()
         {
