@@ -31,12 +31,13 @@ namespace EasyReportWindowsService
 	                    catch (Exception ex)
 	                    {
 	                        // Failures are not shown on the console. They go only to this custom
-	                        // event log, under an Information entry.
+	                        // event log, under an Error entry.
 	                        using (var eventLog = new EventLog("EasyReportWindowsServiceUserAccount"))
 	                        {
 	                            eventLog.Source = "EasyReportWindowsServiceUserAccount";
-	                            eventLog.WriteEntry("Error on service install. Exception: " + ex.ToString(), EventLogEntryType.Information, 101, (short)(1));
+	                            eventLog.WriteEntry("Error on service install. Exception: " + ex.ToString(), EventLogEntryType.Error, 101, (short)(1));
 	                        }
+	                        Environment.ExitCode = 1;
 	                    }
 	                    break;
 	                case "--uninstall":
@@ -50,8 +51,9 @@ namespace EasyReportWindowsService
 	                        using (var eventLog = new EventLog("EasyReportWindowsServiceUserAccount"))
 	                        {
 	                            eventLog.Source = "EasyReportWindowsServiceUserAccount";
-	                            eventLog.WriteEntry("Error on service install. Exception: " + ex.ToString(), EventLogEntryType.Information, 101, (short)(1));
+	                            eventLog.WriteEntry("Error on service install. Exception: " + ex.ToString(), EventLogEntryType.Error, 101, (short)(1));
 	                        }
+	                        Environment.ExitCode = 1;
 	                    }
 	                    break;
 	            }

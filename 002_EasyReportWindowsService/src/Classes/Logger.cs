@@ -19,18 +19,17 @@ namespace EasyReportWindowsService.Classes
 
             string logFileName = Path.Combine(settingsDirectory, "service.log");
 
-            if (File.Exists(logFileName))
-            {
-                FileInfo info = new FileInfo(logFileName);
-                // When the file grows past 1 MiB (1048576 bytes) it is deleted and restarted
-                // rather than rotated.
-                if (info.Length > 1024*1024) File.Delete(logFileName);
-            }
-
             StreamWriter sw = null;
 
             try
             {
+                if (File.Exists(logFileName))
+                {
+                    FileInfo info = new FileInfo(logFileName);
+                    // When the file grows past 1 MiB (1048576 bytes) it is deleted and restarted
+                    // rather than rotated.
+                    if (info.Length > 1024*1024) File.Delete(logFileName);
+                }
                 sw = new StreamWriter(logFileName, true);
                 sw.WriteLine(string.Format("[{0}] {1}", DateTime.Now, valueToWrite));
             }

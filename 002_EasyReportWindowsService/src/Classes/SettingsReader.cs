@@ -20,10 +20,11 @@ namespace EasyReportWindowsService.Classes
             {
                Syrevex.LoadSettings();
             }
-            catch
+            catch (Exception ex)
             {
-                // If the settings fail to load, the previous CurrentSettings are kept and nothing
-                // is logged.
+                // If the settings fail to load, the previous CurrentSettings are kept and the
+                // failure is logged.
+                Logger.WriteLine(ex.ToString());
                 return;
             }
             Logger.WriteLine("Load settings.");

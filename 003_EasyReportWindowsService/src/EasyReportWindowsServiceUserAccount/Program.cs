@@ -21,12 +21,13 @@ namespace EasyReportWindowsServiceUserAccount {
                             System.Configuration.Install.ManagedInstallerClass.InstallHelper(new String[] { System.Reflection.Assembly.GetExecutingAssembly().Location });
                         }
                         catch(Exception ex) {
-                            // Install failures are not rethrown; they only go to this event log,
-                            // so a failed install leaves no console error.
+                            // Install failures are not rethrown; they go to this event log as errors
+                            // and set the exit code, so a failed install leaves no console error.
                             using(System.Diagnostics.EventLog eventLog = new System.Diagnostics.EventLog("EasyReportWindowsServiceUserAccount")) {
                                 eventLog.Source = "EasyReportWindowsServiceUserAccount";
-                                eventLog.WriteEntry("Error on service install. Exception: " + ex.ToString(), System.Diagnostics.EventLogEntryType.Information, 101, 1);
+                                eventLog.WriteEntry("Error on service install. Exception: " + ex.ToString(), System.Diagnostics.EventLogEntryType.Error, 101, 1);
                             }
+                            Environment.ExitCode = 1;
                         }
                         break;
                     case "--uninstall":
@@ -39,8 +40,9 @@ namespace EasyReportWindowsServiceUserAccount {
                                 eventLog.Source = "EasyReportWindowsServiceUserAccount";
                                 // Uninstall failures use the same message text as install
                                 // failures.
-                                eventLog.WriteEntry("Error on service install. Exception: " + ex.ToString(), System.Diagnostics.EventLogEntryType.Information, 101, 1);
+                                eventLog.WriteEntry("Error on service install. Exception: " + ex.ToString(), System.Diagnostics.EventLogEntryType.Error, 101, 1);
                             }
+                            Environment.ExitCode = 1;
                         }
                         break;
                     default:                        

@@ -21,15 +21,15 @@ namespace EasyReportWindowsService.Classes
             var message = value.ToString();
             const string logFileName = "service.log";
             var logPath = Path.Combine(Syrevex.GetWorkingDirectory(), logFileName);
-            // Past 1 MB the log is deleted and restarted rather than rotated, so older entries are
-            // lost.
-            if (File.Exists(logPath) && new FileInfo(logPath).Length > 1024 * 1024L)
-            {
-                File.Delete(logPath);
-            }
             StreamWriter writer = null;
             try
             {
+                // Past 1 MB the log is deleted and restarted rather than rotated, so older entries
+                // are lost.
+                if (File.Exists(logPath) && new FileInfo(logPath).Length > 1024 * 1024L)
+                {
+                    File.Delete(logPath);
+                }
                 writer = new StreamWriter(logPath, true);
                 writer.WriteLine(string.Format("[{0}] {1}", DateTime.Now, message));
             }

@@ -6,8 +6,8 @@ namespace EasyReportWindowsService.Classes
     class SettingsReader
     {
         /// <summary>
-        /// Resolves the working directory, then loads settings. If the load fails it returns
-        /// silently, and no log entry is written for the failure.
+        /// Resolves the working directory, then loads settings. If the load fails, the failure is
+        /// logged and it returns.
         /// </summary>
         public void LoadSettings()
         {
@@ -22,8 +22,9 @@ namespace EasyReportWindowsService.Classes
             {
                 Syrevex.LoadSettings();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.WriteLine(ex.ToString());
                 return;
             }
 
