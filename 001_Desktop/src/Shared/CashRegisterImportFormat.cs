@@ -104,7 +104,7 @@ namespace Shared
             // The three further rows vary the day, time and check value so the preview shows four
             // distinct lines.
             exampleString += Environment.NewLine + result.Remove(result.Length - 1).Replace("2015/07/31", DateType).Replace("yyyy", "2015").Replace("yy", "15").Replace("dd", "21").Replace("MM", "12")
-            .Replace("42573", TimeType).Replace("seconds", "32435").Replace("HHmmss", "203045").Replace("HH:mm:ss", "16:30:45").Replace("hh:mm:ss tt", "16:50:45 AM").Replace("111.11", "456.50");
+            .Replace("42573", TimeType).Replace("seconds", "32435").Replace("HHmmss", "203045").Replace("HH:mm:ss", "16:30:45").Replace("hh:mm:ss tt", "04:50:45 PM").Replace("111.11", "456.50");
             exampleString += Environment.NewLine + result.Remove(result.Length - 1).Replace("2015/07/31", DateType).Replace("yyyy", "2015").Replace("yy", "15").Replace("dd", "22").Replace("MM", "12")
             .Replace("42573", TimeType).Replace("seconds", "34567").Replace("HHmmss", "102530").Replace("HH:mm:ss", "10:25:30").Replace("hh:mm:ss tt", "10:20:10 AM").Replace("111.11", "5673.00");
             exampleString += Environment.NewLine + result.Remove(result.Length - 1).Replace("2015/07/31", DateType).Replace("yyyy", "2015").Replace("yy", "15").Replace("dd", "23").Replace("MM", "12")
