@@ -170,10 +170,11 @@ namespace EasyReportWindowsService.Classes
                         // Example: export at 14:30 and now 14:30:45 gives d = 0, so the export
                         // runs; at 14:29 d = 60, so it does not. An export time already started
                         // today is not started again by the later ticks of its minute.
-                        TimeSpan d = DateTime.Now.Date.AddHours(hour).AddMinutes(minute) - DateTime.Now.Date.AddHours(DateTime.Now.TimeOfDay.Hours).AddMinutes(DateTime.Now.TimeOfDay.Minutes);
-                        if (d.TotalSeconds.IsBetween(0, 10) && lastAutoExport != DateTime.Now.Date.AddHours(hour).AddMinutes(minute) && !CheckForEasyReportRunning())
+                        DateTime exportTime = DateTime.Now.Date.AddHours(hour).AddMinutes(minute);
+                        TimeSpan d = exportTime - DateTime.Now.Date.AddHours(DateTime.Now.TimeOfDay.Hours).AddMinutes(DateTime.Now.TimeOfDay.Minutes);
+                        if (d.TotalSeconds.IsBetween(0, 10) && lastAutoExport != exportTime && !CheckForEasyReportRunning())
                         {
-                            lastAutoExport = DateTime.Now.Date.AddHours(hour).AddMinutes(minute);
+                            lastAutoExport = exportTime;
                             exportWorker.RunWorkerAsync();
                             // Only one export is started per tick, even if several times match.
                             break;
