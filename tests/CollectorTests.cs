@@ -198,7 +198,7 @@ public class CollectorTests
         Directory.CreateDirectory(Path.Combine(work, Serial + ".sdb"));
         // The counter's file cannot be written where a folder of its name stands.
         Plug(Reply(4, 1, 0, 0), TestUtil.Packet(Serial, DateTime.Today, TestUtil.Hours(9, 4), true, 7), Reply(9));
-        Syrevex.Collect(AutoImportOptions.None);
+        Syrevex.Collect(AutoImportOptions.Disabled);
         WaitForLog("Collector removed.");
         Assert.Contains(log, l => l.Contains("Saving sensor " + Serial + " data failed"));
         Assert.Equal(new[] { "04", "07", "09" }, Sent().Select(l => l.Substring(3, 2)));

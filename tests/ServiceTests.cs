@@ -62,7 +62,7 @@ public class ServiceTests
         string share = TestUtil.NewDir();
         TestUtil.Archive(Path.Combine(share, "shop1.syrevex"), 1111111, new DateTime(2026, 12, 1), 5);
         File.WriteAllText(Path.Combine(share, "AdminSettings.dat"), "");
-        settings.ftpInfos.Add(new FtpInfo { Type = AutoImportOptions.Folder, Directory = share });
+        settings.ftpInfos.Add(new FtpInfo { Type = AutoImportOptions.Local, Directory = share });
         settings.ftpInterval = 600;
         Save();
 
@@ -87,7 +87,7 @@ public class ServiceTests
         Assert.Equal(5, TestUtil.Visits(1111111));
         Assert.StartsWith("Last import: ", Syrevex.CurrentSettings.lastImportTime);
         string log = File.ReadAllText(Path.Combine(work, "service.log"));
-        Assert.Contains("Type: " + AutoImportOptions.Folder, log);
+        Assert.Contains("Type: " + AutoImportOptions.Local, log);
         Assert.Contains("FTP interval: 10 minute(s).", log);
         Assert.Contains("Import finished.", log);
         Assert.Contains("Next import: " + DateTime.Now.AddSeconds(600).ToShortTimeString(), log);

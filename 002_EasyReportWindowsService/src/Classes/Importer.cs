@@ -348,9 +348,8 @@ namespace EasyReportWindowsService.Classes
             // import and is deleted on completion or error.
             File.WriteAllText(tempFileName, string.Empty);
             File.SetAttributes(tempFileName, FileAttributes.Hidden | FileAttributes.Temporary);
-            // MigratedImport is passed as the worker argument, but bgImporter_Import does not read
-            // it.
-            bgImporter.RunWorkerAsync(AutoImportOptions.MigratedImport);
+            // Ftp is passed as the worker argument, but bgImporter_Import does not read it.
+            bgImporter.RunWorkerAsync(AutoImportOptions.Ftp);
             autoImportTimer.Stop();
         }
         private bool CheckForEasyReportRunning()
@@ -376,7 +375,7 @@ namespace EasyReportWindowsService.Classes
             foreach (var i in Syrevex.CurrentSettings.ftpInfos)
             {
                 ftpSettingExist = false;
-                if (i.Type == AutoImportOptions.FTP) ftpSettingExist = Syrevex.FtpSettingsExist(i);
+                if (i.Type == AutoImportOptions.AdminSettings) ftpSettingExist = Syrevex.FtpSettingsExist(i);
                 if (ftpSettingExist)
                 {
                     if (CheckUser())
@@ -399,13 +398,13 @@ namespace EasyReportWindowsService.Classes
                 importTimeStart = DateTime.Now;
                 foreach (var i in Syrevex.CurrentSettings.ftpInfos)
                 {
-                    if (i.Type == AutoImportOptions.FTP ||
-                        i.Type == AutoImportOptions.LocalResource2 ||
-                        i.Type == AutoImportOptions.LocalResource)
+                    if (i.Type == AutoImportOptions.AdminSettings ||
+                        i.Type == AutoImportOptions.NetWork ||
+                        i.Type == AutoImportOptions.Local)
                     {
                         ftpSettingExist = false;
-                        if (i.Type == AutoImportOptions.FTP) ftpSettingExist = Syrevex.FtpSettingsExist(i);
-                        if (i.Type == AutoImportOptions.LocalResource || i.Type == AutoImportOptions.LocalResource2)
+                        if (i.Type == AutoImportOptions.AdminSettings) ftpSettingExist = Syrevex.FtpSettingsExist(i);
+                        if (i.Type == AutoImportOptions.Local || i.Type == AutoImportOptions.NetWork)
                             ftpSettingExist = File.Exists(Path.Combine(i.Directory, "AdminSettings.dat"));
                         if (ftpSettingExist)
                         {
@@ -421,13 +420,13 @@ namespace EasyReportWindowsService.Classes
                 #region now for each import location and/or ftp
                 foreach (var i in Syrevex.CurrentSettings.ftpInfos)
                 {
-                    if (i.Type == AutoImportOptions.FTP || i.Type == AutoImportOptions.MigratedImport)
+                    if (i.Type == AutoImportOptions.AdminSettings || i.Type == AutoImportOptions.Ftp)
                     {
                         ftpSettingExist = false;
-                        if (i.Type == AutoImportOptions.FTP) ftpSettingExist = Syrevex.FtpSettingsExist(i);
-                        // This branch is never true inside the FTP/MigratedImport block, so for
-                        // MigratedImport entries ftpSettingExist stays false.
-                        if (i.Type == AutoImportOptions.LocalResource || i.Type == AutoImportOptions.LocalResource2)
+                        if (i.Type == AutoImportOptions.AdminSettings) ftpSettingExist = Syrevex.FtpSettingsExist(i);
+                        // This branch is never true inside the AdminSettings/Ftp block, so for Ftp
+                        // entries ftpSettingExist stays false.
+                        if (i.Type == AutoImportOptions.Local || i.Type == AutoImportOptions.NetWork)
                             ftpSettingExist = File.Exists(Path.Combine(i.Directory, "AdminSettings.dat"));
 
                         if (ftpSettingExist)
@@ -447,12 +446,12 @@ namespace EasyReportWindowsService.Classes
                             Syrevex.FtpImport(i.Host, i.Login, i.Password, i.Directory, i.Passive);
                         }
                     }
-                    else if (i.Type == AutoImportOptions.LocalResource || i.Type == AutoImportOptions.LocalResource2)
+                    else if (i.Type == AutoImportOptions.Local || i.Type == AutoImportOptions.NetWork)
                     {
                         Syrevex.LocalResourceImport(i.Directory, Syrevex.CurrentSettings.currentUser);
                         Logger.WriteLine("Local/Network Resource synchronization completed.");
                     }
-                    else if (i.Type == AutoImportOptions.Sense2)
+                    else if (i.Type == AutoImportOptions.SensWeb)
                         Syrevex.SensWebImport(i);
 
                     // Parent links are rebuilt after each source, because imports can add or

@@ -30,7 +30,7 @@ namespace EasyReportWindowsService.Classes
             Logger.WriteLine("Load settings.");
             foreach (var i in Syrevex.CurrentSettings.ftpInfos)
             {
-                if (i.Type != AutoImportOptions.None)
+                if (i.Type != AutoImportOptions.Disabled)
                 {
                     Logger.WriteLine("Type: " + i.Type);
                     Logger.WriteLine("Host: " + i.Host);

@@ -66,8 +66,7 @@ namespace Desktop.Classes
         /// <summary>
         /// A period with no fixed bounds, which no auto export takes.
         /// </summary>
-        AllTime,
-        RealTime = AllTime
+        AllTime
     }
 
     /// <summary>

@@ -378,14 +378,14 @@ namespace EasyReportWindowsService.Classes
 
         #region Export
         /// <summary>
-        /// Exports each saved report flagged for auto export. RealTime reports have no fixed period
+        /// Exports each saved report flagged for auto export. AllTime reports have no fixed period
         /// and are skipped.
         /// </summary>
         private void SavedReportAutoExport()
         {
             foreach (var item in Syrevex.CurrentSettings.SavedReports)
             {
-                if (item.AutoExport && item.simpleCustomPeriod != SimpleCustomPeriods.RealTime)
+                if (item.AutoExport && item.simpleCustomPeriod != SimpleCustomPeriods.AllTime)
                 {
                     InvisibleReportAutoExport.OpenSavedReport(item);
                 }
@@ -480,7 +480,7 @@ namespace EasyReportWindowsService.Classes
 
                 foreach (FtpInfo ftpInfo in Syrevex.CurrentSettings.ftpInfos)
                 {
-                    if (ftpInfo.Type == AutoImportOptions.AdminSettings || ftpInfo.Type == AutoImportOptions.Folder || ftpInfo.Type == AutoImportOptions.Directory)
+                    if (ftpInfo.Type == AutoImportOptions.AdminSettings || ftpInfo.Type == AutoImportOptions.Local || ftpInfo.Type == AutoImportOptions.NetWork)
                     {
                         ftpSettingExist = false;
                         if (ftpInfo.Type == AutoImportOptions.AdminSettings)
@@ -488,7 +488,7 @@ namespace EasyReportWindowsService.Classes
                             ftpSettingExist = Syrevex.FtpSettingsExist(ftpInfo);
                         }
 
-                        if (ftpInfo.Type == AutoImportOptions.Folder || ftpInfo.Type == AutoImportOptions.Directory)
+                        if (ftpInfo.Type == AutoImportOptions.Local || ftpInfo.Type == AutoImportOptions.NetWork)
                         {
                             // A folder source counts as carrying settings when it holds an
                             // AdminSettings.dat file.
@@ -518,7 +518,7 @@ namespace EasyReportWindowsService.Classes
 
                         // Cannot match inside this branch, which only allows AdminSettings and
                         // Ftp. So Ftp sources always take the plain FTP import path.
-                        if (ftpInfo.Type == AutoImportOptions.Folder || ftpInfo.Type == AutoImportOptions.Directory)
+                        if (ftpInfo.Type == AutoImportOptions.Local || ftpInfo.Type == AutoImportOptions.NetWork)
                         {
                             ftpSettingExist = File.Exists(Path.Combine(ftpInfo.Directory, "AdminSettings.dat"));
                         }
@@ -539,12 +539,12 @@ namespace EasyReportWindowsService.Classes
                             Syrevex.FtpImport(ftpInfo.Host, ftpInfo.Login, ftpInfo.Password, ftpInfo.Directory, ftpInfo.Passive);
                         }
                     }
-                    else if (ftpInfo.Type == AutoImportOptions.Folder || ftpInfo.Type == AutoImportOptions.Directory)
+                    else if (ftpInfo.Type == AutoImportOptions.Local || ftpInfo.Type == AutoImportOptions.NetWork)
                     {
                         Syrevex.LocalResourceImport(ftpInfo.Directory, Syrevex.CurrentSettings.currentUser);
                         Logger.WriteLine("Local/Network Resource synchronization completed.");
                     }
-                    else if (ftpInfo.Type == AutoImportOptions.SensWebImport)
+                    else if (ftpInfo.Type == AutoImportOptions.SensWeb)
                     {
                         Syrevex.SensWebImport(ftpInfo);
                     }
