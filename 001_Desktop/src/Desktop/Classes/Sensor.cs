@@ -1981,8 +1981,8 @@ namespace Desktop.Classes
         /// </summary>
         public static bool isSerialValid(int serial)
         {
-            double div = ((double)serial) / ((double)Sensor.SERIAL_VERIFY_VALUE);
-            if (div >= (double)1 && div <= 1.5)
+            double div = (double)serial / Sensor.SERIAL_VERIFY_VALUE;
+            if (div >= 1 && div <= 1.5)
                 return false;
             return true;
         }

@@ -247,20 +247,20 @@ namespace Desktop.Classes
             }
         }
 
-        public static void SetSerialSearchCompleteCallback(Task f0)
+        public static void SetSerialSearchCompleteCallback(Task serialSearchCompleted)
         {
-            serialSearchComplete = f0;
+            serialSearchComplete = serialSearchCompleted;
         }
 
-        public static void Initialize(Task f0, Task f1, TaskLongA f2, TaskByteA f3, TaskRecordL f4, TaskString f5, Task f6)
+        public static void Initialize(Task collectorInserted, Task collectorRemoved, TaskLongA serialsListUpdate, TaskByteA updateForm, TaskRecordL updateSensors, TaskString updateLog, Task memoryClear)
         {
-            collectorInsertedVoid = f0;
-            collectorRemovedVoid = f1;
-            serialsListUpdateVoid = f2;
-            updateFormVoid = f3;
-            updateSensorsVoid = f4;
-            updateLogVoid = f5;
-            memoryClearVoid = f6;
+            collectorInsertedVoid = collectorInserted;
+            collectorRemovedVoid = collectorRemoved;
+            serialsListUpdateVoid = serialsListUpdate;
+            updateFormVoid = updateForm;
+            updateSensorsVoid = updateSensors;
+            updateLogVoid = updateLog;
+            memoryClearVoid = memoryClear;
         }
 
         /// <summary>
