@@ -27,7 +27,7 @@ namespace EasyReportWindowsService
             using (var eventLog = new EventLog("Application"))
             {
                 eventLog.Source = "Application";
-                eventLog.WriteEntry("Service started", EventLogEntryType.Information, 101, (short)(1));
+                eventLog.WriteEntry("Service started", EventLogEntryType.Information, 101, 1);
             }
 
             // The importer field is static and is replaced on each start, continue or resume.
@@ -44,7 +44,7 @@ namespace EasyReportWindowsService
             using (var eventLog = new EventLog("Application"))
             {
                 eventLog.Source = "Application";
-                eventLog.WriteEntry("Service started", EventLogEntryType.Information, 101, (short)(1));
+                eventLog.WriteEntry("Service started", EventLogEntryType.Information, 101, 1);
             }
 
             // Pause cleaned the previous importer's timers, so continue builds a new one instead
@@ -75,7 +75,7 @@ namespace EasyReportWindowsService
             using (var eventLog = new EventLog("Application"))
             {
                 eventLog.Source = "Application";
-                eventLog.WriteEntry("Service stopped", EventLogEntryType.Information, 101, (short)(1));
+                eventLog.WriteEntry("Service stopped", EventLogEntryType.Information, 101, 1);
             }
         }
 
@@ -95,7 +95,7 @@ namespace EasyReportWindowsService
             using (var eventLog = new EventLog("Application"))
             {
                 eventLog.Source = "Application";
-                eventLog.WriteEntry("Service stopped", EventLogEntryType.Information, 101, (short)(1));
+                eventLog.WriteEntry("Service stopped", EventLogEntryType.Information, 101, 1);
             }
         }
 
@@ -116,7 +116,7 @@ namespace EasyReportWindowsService
             using (var eventLog = new EventLog("Application"))
             {
                 eventLog.Source = "Application";
-                eventLog.WriteEntry("Service stopped", EventLogEntryType.Information, 101, (short)(1));
+                eventLog.WriteEntry("Service stopped", EventLogEntryType.Information, 101, 1);
             }
         }
 
@@ -138,7 +138,7 @@ namespace EasyReportWindowsService
                 using (var eventLog = new EventLog("Application"))
                 {
                     eventLog.Source = "Application";
-                    eventLog.WriteEntry("Service stopped", EventLogEntryType.Information, 101, (short)(1));
+                    eventLog.WriteEntry("Service stopped", EventLogEntryType.Information, 101, 1);
                 }
             }
             
@@ -150,7 +150,7 @@ namespace EasyReportWindowsService
                 using (var eventLog = new EventLog("Application"))
                 {
                     eventLog.Source = "Application";
-                    eventLog.WriteEntry("Service started", EventLogEntryType.Information, 101, (short)(1));
+                    eventLog.WriteEntry("Service started", EventLogEntryType.Information, 101, 1);
                 }
 
                 // A fresh Importer is built on resume because the timers were stopped and cleaned

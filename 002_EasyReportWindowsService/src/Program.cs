@@ -35,7 +35,7 @@ namespace EasyReportWindowsService
 	                        using (var eventLog = new EventLog("EasyReportWindowsServiceUserAccount"))
 	                        {
 	                            eventLog.Source = "EasyReportWindowsServiceUserAccount";
-	                            eventLog.WriteEntry("Error on service install. Exception: " + ex.ToString(), EventLogEntryType.Error, 101, (short)(1));
+	                            eventLog.WriteEntry("Error on service install. Exception: " + ex.ToString(), EventLogEntryType.Error, 101, 1);
 	                        }
 	                        Environment.ExitCode = 1;
 	                    }
@@ -51,7 +51,7 @@ namespace EasyReportWindowsService
 	                        using (var eventLog = new EventLog("EasyReportWindowsServiceUserAccount"))
 	                        {
 	                            eventLog.Source = "EasyReportWindowsServiceUserAccount";
-	                            eventLog.WriteEntry("Error on service install. Exception: " + ex.ToString(), EventLogEntryType.Error, 101, (short)(1));
+	                            eventLog.WriteEntry("Error on service install. Exception: " + ex.ToString(), EventLogEntryType.Error, 101, 1);
 	                        }
 	                        Environment.ExitCode = 1;
 	                    }

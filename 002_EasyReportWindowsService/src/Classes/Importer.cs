@@ -160,7 +160,7 @@ namespace EasyReportWindowsService.Classes
                 {
                     // The export times are copied to a list so the loop does not enumerate the
                     // settings collection while another thread replaces it.
-                    List<DateTime> dates = Syrevex.CurrentSettings.m_ExportTimes.Select(item => item).ToList();
+                    List<DateTime> dates = Syrevex.CurrentSettings.m_ExportTimes.ToList();
                     foreach (DateTime date in dates)
                     {
                         double hour = date.Hour;
@@ -235,7 +235,7 @@ namespace EasyReportWindowsService.Classes
                             if (Syrevex.CurrentSettings.ftpInterval > 0)
                             {
                                 nextAutoImport = DateTime.Now.AddSeconds((double)Syrevex.CurrentSettings.ftpInterval);
-                                Logger.WriteLine(string.Format(("Next import: {0}"), nextAutoImport.ToShortTimeString()));
+                                Logger.WriteLine(string.Format("Next import: {0}", nextAutoImport.ToShortTimeString()));
                             }
                         }
                     }
@@ -304,7 +304,7 @@ namespace EasyReportWindowsService.Classes
                     if (Syrevex.CurrentSettings.ftpInterval > 0)
                     {
                         nextAutoImport = DateTime.Now.AddSeconds((double)Syrevex.CurrentSettings.ftpInterval);
-                        Logger.WriteLine(string.Format(("Next import: {0}"), nextAutoImport.ToShortTimeString()));
+                        Logger.WriteLine(string.Format("Next import: {0}", nextAutoImport.ToShortTimeString()));
                     }
                     #endregion
                 }
@@ -485,7 +485,7 @@ namespace EasyReportWindowsService.Classes
    
             bool devicesGroupFound = false;
             bool sensorsGroupFound = false;
-            bool cashreGroupFound = false;
+            bool cashRegistersGroupFound = false;
 
             LangHelper.LoadLanguages();
             LangHelper.SetLanguage();
@@ -524,7 +524,7 @@ namespace EasyReportWindowsService.Classes
                 if (group.m_Name == loaded_language.AllCashRegisters)
                 {
                     group.m_IdName = Syrevex.AllCashRegistersId;
-                    cashreGroupFound = true;
+                    cashRegistersGroupFound = true;
                 }
             }
 
@@ -549,14 +549,14 @@ namespace EasyReportWindowsService.Classes
             if (!sensorsGroupFound)
             {
                 Logger.WriteLine("All Sensors group is not exists.");
-                Group sensors1 = new Group(0, loaded_language.AllSensors, "");
-                sensors1.m_IdName = Syrevex.AllSensorsId;
+                Group allSensors = new Group(0, loaded_language.AllSensors, "");
+                allSensors.m_IdName = Syrevex.AllSensorsId;
             }
-            if (!cashreGroupFound)
+            if (!cashRegistersGroupFound)
             {
                 Logger.WriteLine("All CashRegisters group is not exists.");
-                Group sensors2 = new Group(0, loaded_language.AllCashRegisters, "");
-                sensors2.m_IdName = Syrevex.AllCashRegistersId;
+                Group allCashRegisters = new Group(0, loaded_language.AllCashRegisters, "");
+                allCashRegisters.m_IdName = Syrevex.AllCashRegistersId;
             }
 
             foreach (var g in Syrevex.FindByName(loaded_language.MyDevices).m_Groups)
@@ -616,21 +616,21 @@ namespace EasyReportWindowsService.Classes
                     {
                         foreach (CashRegister cash in cashers)
                         {
-                            CashRegister newcashRegister = new CashRegister();
-                            newcashRegister.m_Negative = cash.m_Negative;
-                            newcashRegister.m_Bidirectional = cash.m_Bidirectional;
-                            newcashRegister.Name = cash.Name;
-                            newcashRegister.Name = SubStrDel(newcashRegister.Name, "Copy of ");
-                            newcashRegister.m_Serial = cash.m_Serial;
-                            newcashRegister.m_Serial = SubStrDel(newcashRegister.m_Serial, "_copy");
+                            CashRegister newCashRegister = new CashRegister();
+                            newCashRegister.m_Negative = cash.m_Negative;
+                            newCashRegister.m_Bidirectional = cash.m_Bidirectional;
+                            newCashRegister.Name = cash.Name;
+                            newCashRegister.Name = SubStrDel(newCashRegister.Name, "Copy of ");
+                            newCashRegister.m_Serial = cash.m_Serial;
+                            newCashRegister.m_Serial = SubStrDel(newCashRegister.m_Serial, "_copy");
 
-                            newcashRegister.m_Id = cash.m_Id_original;
-                            newcashRegister.m_Id_original = 0;
-                            newcashRegister.m_Records = cash.m_Records;
-                            newcashRegister.m_LastRec = cash.m_LastRec;
-                            newcashRegister.m_Group = cash.m_Group;
+                            newCashRegister.m_Id = cash.m_Id_original;
+                            newCashRegister.m_Id_original = 0;
+                            newCashRegister.m_Records = cash.m_Records;
+                            newCashRegister.m_LastRec = cash.m_LastRec;
+                            newCashRegister.m_Group = cash.m_Group;
 
-                            g.m_CashRegisters.Add(newcashRegister);
+                            g.m_CashRegisters.Add(newCashRegister);
                             File.Delete(Sensor.workingDir + "\\" + cash.m_Serial + cash.SETTINGS_FILE_EXT);
                         }
                     }
@@ -662,18 +662,18 @@ namespace EasyReportWindowsService.Classes
             {
                 if (group.m_Sensors.Count > 0)
                 {
-                    foreach (Sensor s2 in group.m_Sensors)
+                    foreach (Sensor sensor in group.m_Sensors)
                     {
-                        if (s2.m_Id_original == 0)
+                        if (sensor.m_Id_original == 0)
                         {
-                            s2.m_Id_original = s2.m_Id;
+                            sensor.m_Id_original = sensor.m_Id;
                             // Every collected device gets the same id, lastId + 1. The original id
                             // is restored during migration.
-                            s2.m_Id = Sensor.lastId + 1;
-                            s2.Name = string.Format(("Copy of {0}"), s2.Name);
-                            s2.m_Serial = s2.m_Serial + "_copy";
-                            s2.m_index_copy++;
-                            sensors.Add(s2);
+                            sensor.m_Id = Sensor.lastId + 1;
+                            sensor.Name = string.Format("Copy of {0}", sensor.Name);
+                            sensor.m_Serial = sensor.m_Serial + "_copy";
+                            sensor.m_index_copy++;
+                            sensors.Add(sensor);
                         }
                     }
                 }
@@ -687,16 +687,16 @@ namespace EasyReportWindowsService.Classes
             {
                 if (group.m_CashRegisters.Count > 0)
                 {
-                    foreach (CashRegister s2 in group.m_CashRegisters)
+                    foreach (CashRegister cashRegister in group.m_CashRegisters)
                     {
-                        if (s2.m_Id_original == 0)
+                        if (cashRegister.m_Id_original == 0)
                         {
-                            s2.m_Id_original = s2.m_Id;
-                            s2.m_Id = Sensor.lastId + 1;
-                            s2.Name = string.Format(("Copy of {0}"), s2.Name);
-                            s2.m_Serial = s2.m_Serial + "_copy";
-                            s2.m_index_copy++;
-                            cashers.Add(s2);
+                            cashRegister.m_Id_original = cashRegister.m_Id;
+                            cashRegister.m_Id = Sensor.lastId + 1;
+                            cashRegister.Name = string.Format("Copy of {0}", cashRegister.Name);
+                            cashRegister.m_Serial = cashRegister.m_Serial + "_copy";
+                            cashRegister.m_index_copy++;
+                            cashers.Add(cashRegister);
                         }
                     }
                 }

@@ -37,7 +37,7 @@ namespace EasyReportWindowsService.Classes
                     Logger.WriteLine("Directory: " + i.Directory);
                 }
             }
-            // Integer division: an interval under 60 seconds is logged as 0 minutes.
+            // Decimal division: an interval of 30 seconds is logged as 0.5 minutes.
             Logger.WriteLine("FTP interval: " + (Syrevex.CurrentSettings.ftpInterval / 60) + " minute(s).");
         }
     }

@@ -178,21 +178,21 @@ namespace EasyReportWindowsService.Classes
                 {
                     // Copies the list so later edits to the settings do not disturb the loop
                     // below.
-                    var _times = Syrevex.CurrentSettings.m_ExportTimes.Select(_ => _).ToList();
-                    foreach (var _time in _times)
+                    var times = Syrevex.CurrentSettings.m_ExportTimes.ToList();
+                    foreach (var time in times)
                     {
-                        var _exportTime = new DateTime(DateTime.Now.Date.AddHours(_time.Hour).AddMinutes(_time.Minute).Ticks);
+                        var exportTime = DateTime.Now.Date.AddHours(time.Hour).AddMinutes(time.Minute);
                         // Both sides are cut to whole minutes, so dif is 0 during the whole
                         // matching minute. For example, with an export time of 14:30, every tick
                         // from 14:30:00 to 14:30:59 gives dif = 0.
-                        var dif = _exportTime - new DateTime(DateTime.Now.Date.AddHours(DateTime.Now.TimeOfDay.Hours).AddMinutes(DateTime.Now.TimeOfDay.Minutes).Ticks);
+                        var dif = exportTime - DateTime.Now.Date.AddHours(DateTime.Now.TimeOfDay.Hours).AddMinutes(DateTime.Now.TimeOfDay.Minutes);
 
                         // Only a dif of exactly 0 can match here, since both times are whole
                         // minutes. An export time already started today is not started again, so
                         // an export that finishes within the same minute does not run twice.
-                        if (dif.TotalSeconds.IsBetween(0, 10) && lastAutoExport != _exportTime && !CheckForEasyReportRunning())
+                        if (dif.TotalSeconds.IsBetween(0, 10) && lastAutoExport != exportTime && !CheckForEasyReportRunning())
                         {
-                            lastAutoExport = _exportTime;
+                            lastAutoExport = exportTime;
                             exportWorker.RunWorkerAsync();
                             // Only one export runs per tick, even when several times match.
                             break;
@@ -317,7 +317,7 @@ namespace EasyReportWindowsService.Classes
         {
             try
             {
-                var _lang = LangHelper.CurrentLanguage;
+                var lang = LangHelper.CurrentLanguage;
                 // importTimeStart is set in Download, so the time taken counts only the download
                 // stage.
                 var elapsed = DateTime.Now.Subtract(importTimeStart);
@@ -327,7 +327,7 @@ namespace EasyReportWindowsService.Classes
                 if (e.Error != null)
                     Logger.WriteLine(e.Error.ToString());
                 else
-                    Syrevex.CurrentSettings.lastImportTime = string.Format(_lang.siMessage + ": {0}." + _lang.lbLastImport[1] +" {1:00}:{2:00}:{3:00}.", DateTime.Now, elapsed.Hours, elapsed.Minutes, elapsed.Seconds);
+                    Syrevex.CurrentSettings.lastImportTime = string.Format(lang.siMessage + ": {0}." + lang.lbLastImport[1] + " {1:00}:{2:00}:{3:00}.", DateTime.Now, elapsed.Hours, elapsed.Minutes, elapsed.Seconds);
                 Syrevex.CurrentSettings.Save();
 
                 var path = Path.Combine(Syrevex.GetWorkingDirectory(), importFileName);
@@ -565,7 +565,7 @@ namespace EasyReportWindowsService.Classes
                 using (EventLog eventLog = new EventLog("Application"))
                 {
                     eventLog.Source = "Application";
-                    eventLog.WriteEntry("Error in download: " + ex.ToString(), EventLogEntryType.Error, 101, (short)1);
+                    eventLog.WriteEntry("Error in download: " + ex.ToString(), EventLogEntryType.Error, 101, 1);
                 }
             }
         }

@@ -38,8 +38,8 @@ namespace EasyReportWindowsService.Classes
                     Logger.WriteLine("Directory: " + ftpInfo.Directory);
                 }
             }
-            // ftpInterval is in seconds and is shown as whole minutes by integer division. For
-            // example, 90 is shown as 1.
+            // ftpInterval is a decimal number of seconds, so the minutes keep their fraction. For
+            // example, 90 is shown as 1.5.
             Logger.WriteLine("FTP interval: " + Syrevex.CurrentSettings.ftpInterval/60 + " minute(s).");
         }
     }
