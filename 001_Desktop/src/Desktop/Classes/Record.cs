@@ -174,7 +174,7 @@ namespace Desktop.Classes
             int start = 9;
             int year = 2000;
 
-            int serialNum = (int)buf[2] + (int)(buf[3] << 8) + (int)(buf[4] << 16) + (int)(buf[5] << 24);
+            int serialNum = buf[2] + (buf[3] << 8) + (buf[4] << 16) + (buf[5] << 24);
             bool isSerialNumOk = Sensor.isSerialValid(serialNum);
 
             if (!isSerialNumOk)
@@ -182,11 +182,11 @@ namespace Desktop.Classes
 
             m_Serial = serialNum.ToString();
 
-            year += (int)buf[8];
+            year += buf[8];
 
             try
             {
-                m_Date = new DateTime(year, (int)buf[7], (int)buf[6]);
+                m_Date = new DateTime(year, buf[7], buf[6]);
 
                 // Clears the entry times in the caller's buffer so they decode as 00:00:00.
                 if (isError)
@@ -198,8 +198,8 @@ namespace Desktop.Classes
                     buf[61] = 0;
                     buf[62] = 0;
                 }
-                m_FirstEntry = new DateTime(year, (int)buf[7], (int)buf[6], (int)buf[57], (int)buf[58], (int)buf[59]);
-                m_LastEntry = new DateTime(year, (int)buf[7], (int)buf[6], (int)buf[60], (int)buf[61], (int)buf[62]);
+                m_FirstEntry = new DateTime(year, buf[7], buf[6], buf[57], buf[58], buf[59]);
+                m_LastEntry = new DateTime(year, buf[7], buf[6], buf[60], buf[61], buf[62]);
             }
             catch (Exception)
             {
@@ -214,7 +214,7 @@ namespace Desktop.Classes
                 // Each hour is a little-endian 16-bit count, from 0 to 65535, also appended as a
                 // five-digit field. As in the string constructor, the field keeps the count as
                 // read, while the hour and the total are divided by div_by.
-                m_Visits[i] = (int)(buf[start] + (buf[start + 1] << 8));
+                m_Visits[i] = buf[start] + (buf[start + 1] << 8);
                 m_Total = m_Total + m_Visits[i];
                 m_VisitsStr = m_VisitsStr + String.Format("{0:00000}", m_Visits[i]);
                 m_Visits[i] = m_Visits[i] / div_by;

@@ -40,79 +40,79 @@ namespace Desktop.Classes
 
         public enum Status
         {
-            SensorsOnline = (byte)1,
-            StoredNotesLow = (byte)2,
-            StoredNotesHigh = (byte)3,
-            SensorAutoErase = (byte)4,
-            ClockAutoSync = (byte)5,
-            RFSyncPeriodLow = (byte)6,
-            RFSyncPeriodHigh = (byte)7,
-            SoundAlarmPeriodLow = (byte)8,
-            SoundAlarmPeriodHigh = (byte)9,
-            CollectorFirmwareVersion = (byte)10,
-            CollectorFirmwareSubversion = (byte)11,
-            DeviceDescriptionStart = (byte)12,
-            DeviceDescriptionEnd = (byte)21,
-            BeepWhenCrossing = (byte)22,
-            NotEraseCollectorMemory = (byte)23,
-            UploadIntervalLow = (byte)24,
-            UploadIntervalHigh = (byte)25,
-            TimeHours = (byte)58,
-            TimeMinutes = (byte)59,
-            TimeSeconds = (byte)60,
-            DateDay = (byte)61,
-            DateMonth = (byte)62,
-            DateYear = (byte)63
+            SensorsOnline = 1,
+            StoredNotesLow = 2,
+            StoredNotesHigh = 3,
+            SensorAutoErase = 4,
+            ClockAutoSync = 5,
+            RFSyncPeriodLow = 6,
+            RFSyncPeriodHigh = 7,
+            SoundAlarmPeriodLow = 8,
+            SoundAlarmPeriodHigh = 9,
+            CollectorFirmwareVersion = 10,
+            CollectorFirmwareSubversion = 11,
+            DeviceDescriptionStart = 12,
+            DeviceDescriptionEnd = 21,
+            BeepWhenCrossing = 22,
+            NotEraseCollectorMemory = 23,
+            UploadIntervalLow = 24,
+            UploadIntervalHigh = 25,
+            TimeHours = 58,
+            TimeMinutes = 59,
+            TimeSeconds = 60,
+            DateDay = 61,
+            DateMonth = 62,
+            DateYear = 63
         };
 
         public enum TCPIPsettings
         {
-            DHCPEnabled = (byte)1,
-            RemoteServerIP4 = (byte)2,
-            RemoteServerIP1 = (byte)5,
-            RemoteServerPort2 = (byte)6,
-            RemoteServerPort1 = (byte)7,
-            FactoryNumber4 = (byte)8,
-            FactoryNumber1 = (byte)11,
-            LocalIP4 = (byte)12,
-            LocalIP1 = (byte)15,
-            IPMask4 = (byte)16,
-            IPMask1 = (byte)19,
-            IPGateway4 = (byte)20,
-            IPGateway1 = (byte)23,
-            UploadIntervalLow = (byte)24,
-            UploadIntervalHigh = (byte)25,
-            CollectorMacLow = (byte)26,
-            CollectorMacHigh = (byte)31,
-            IncomingPresetLow = (byte)32,
-            IncomingPresetHigh = (byte)35,
-            OutgoingPresetLow = (byte)36,
-            OutgoingPresetHigh = (byte)39,
-            TotalInPresetLow = (byte)40,
-            TotalInPresetHigh = (byte)43,
-            RelayOnTimeLow = (byte)44,
-            RelayOnTimeHigh = (byte)45,
-            IncomingAction = (byte)46,
-            OutgoingAction = (byte)47,
-            TotalInAction = (byte)47
+            DHCPEnabled = 1,
+            RemoteServerIP4 = 2,
+            RemoteServerIP1 = 5,
+            RemoteServerPort2 = 6,
+            RemoteServerPort1 = 7,
+            FactoryNumber4 = 8,
+            FactoryNumber1 = 11,
+            LocalIP4 = 12,
+            LocalIP1 = 15,
+            IPMask4 = 16,
+            IPMask1 = 19,
+            IPGateway4 = 20,
+            IPGateway1 = 23,
+            UploadIntervalLow = 24,
+            UploadIntervalHigh = 25,
+            CollectorMacLow = 26,
+            CollectorMacHigh = 31,
+            IncomingPresetLow = 32,
+            IncomingPresetHigh = 35,
+            OutgoingPresetLow = 36,
+            OutgoingPresetHigh = 39,
+            TotalInPresetLow = 40,
+            TotalInPresetHigh = 43,
+            RelayOnTimeLow = 44,
+            RelayOnTimeHigh = 45,
+            IncomingAction = 46,
+            OutgoingAction = 47,
+            TotalInAction = 47
 
         };
         public enum GPRSsettings1
         {
-            RemoteServerIP4 = (byte)2,
-            RemoteServerIP1 = (byte)5,
-            RemoteServerPort2 = (byte)6,
-            RemoteServerPort1 = (byte)7
+            RemoteServerIP4 = 2,
+            RemoteServerIP1 = 5,
+            RemoteServerPort2 = 6,
+            RemoteServerPort1 = 7
 
         };
         public enum GPRSsettings2
         {
-            APNASCIIFirst = (byte)1,
-            APNASCIILast = (byte)31,
-            GPRSNameFirst = (byte)32,
-            GPRSNameLast = (byte)47,
-            GPRSPassFirst = (byte)48,
-            GPRSPassLast = (byte)63
+            APNASCIIFirst = 1,
+            APNASCIILast = 31,
+            GPRSNameFirst = 32,
+            GPRSNameLast = 47,
+            GPRSPassFirst = 48,
+            GPRSPassLast = 63
 
         };
 
@@ -475,7 +475,7 @@ namespace Desktop.Classes
             int b = 2;
             int i = 0;
 
-            countSerials = (int)reply[b++];
+            countSerials = reply[b++];
             // More than 10 serials do not fit in one reply, so they are read in pages of 15; the
             // page count rounds up so a partial last page is read too.
             if (countSerials > _OldSerialsCountLimit) {
@@ -489,7 +489,7 @@ namespace Desktop.Classes
                     allowedSerialNumbers[i] = 0;
                 }
                 b = 2;
-                for (i = 0; i < (int)countSerials; i++) {
+                for (i = 0; i < countSerials; i++) {
                     byte sn0 = reply[++b];
                     byte sn1 = reply[++b];
                     byte sn2 = reply[++b];
@@ -1293,13 +1293,13 @@ namespace Desktop.Classes
 
             RelayTimeOn = reply[(int)TCPIPsettings.RelayOnTimeLow + 1] + (reply[(int)TCPIPsettings.RelayOnTimeLow + 2] << 8);
 
-            IncomingAction = (byte)(reply[(int)TCPIPsettings.IncomingAction + 1]);
-            OutgoingAction = (byte)(reply[(int)TCPIPsettings.OutgoingAction + 1]);
+            IncomingAction = reply[(int)TCPIPsettings.IncomingAction + 1];
+            OutgoingAction = reply[(int)TCPIPsettings.OutgoingAction + 1];
 
             // The MAC is copied as six bytes in reply order, from offsets 27 to 32.
             for (int i = (int)TCPIPsettings.CollectorMacLow; i <= (int)TCPIPsettings.CollectorMacHigh; i++) {
-                int idx = (int)i - (int)TCPIPsettings.CollectorMacLow;
-                CollectorMac[idx] = (byte)(reply[i + 1]);
+                int idx = i - (int)TCPIPsettings.CollectorMacLow;
+                CollectorMac[idx] = reply[i + 1];
             }
 
             MainFormUpdate(collectorSettings);
